@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Components;
+
+namespace iqToolPro.Components.Layout;
+
+public partial class NavMenu
+{
+
+}

@@ -1,0 +1,10 @@
+using System.Numerics;
+using iqCommLib.Meas;
+using iqToolPro.Parameters;
+
+namespace iqToolPro.Services;
+
+/// <summary>
+/// Item and Label go to the DashboardLine base; Reason also counts in record equality.
+/// </summary>
+public sealed record MissingLine(DashboardItem Item, string Label, string Reason) : DashboardLine(Item, Label);
