@@ -1,4 +1,3 @@
-using galnoria.com.iqCommLib.Utils.IOLink.M12;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;

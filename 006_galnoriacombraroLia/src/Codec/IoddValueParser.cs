@@ -84,12 +84,12 @@ public static partial class IoddValueParser
         {
             // Only ASCII strings count one byte per character; every other encoding is measured as
             // UTF-8, so "ä" uses two of the fixed bytes.
-            var used = lengthbound.Encoding == StringEncoding.ASCII
+            var used = lengthbound.Encoding == StringEncoding.Ascii
                 ? System.Text.Encoding.ASCII.GetByteCount(typed.Value)
                 : System.Text.Encoding.UTF8.GetByteCount(typed.Value);
 
             if (used > lengthbound.FixedLength)
-                return $"Too long: {used} of {lengthbound.FixedLength} {(lengthbound.Encoding == StringEncoding.ASCII ? "characters" : "bytes")} used.";
+                return $"Too long: {used} of {lengthbound.FixedLength} {(lengthbound.Encoding == StringEncoding.Ascii ? "characters" : "bytes")} used.";
 
             return null;
         }
@@ -238,6 +238,22 @@ public static partial class IoddValueParser
             case IoddBooleanValue b: number = b.Value ? 1 : 0; return true;
             default: number = 0; return false;
         }
+    }
+
+    /// <summary>
+    /// The raw number for text typed in the units the format shows. <paramref name="displayed"/>
+    /// is true when gradient or offset apply; without them the integer cases read the text
+    /// themselves, so hex and binary forms are passed on as NaN.
+    /// </summary>
+    private static double Unscale(string text, DisplayInfo? display, out bool displayed)
+    {
+        display ??= DisplayInfo.None;
+        displayed = display.Gradient is not null || display.Offset is not null;
+        if (TryParseDouble(text, out var number))
+            return IoddValueFormatter.Unscale(number, display);
+        if (!displayed && TryStripRadix(text, out _, out _))
+            return double.NaN;
+        throw new IoddCodecException($"'{text}' is not a number.");
     }
 
     private static bool TryParseDouble(string text, out double value)
