@@ -76,7 +76,7 @@ namespace galnoria.com.iqCommLib.Utils.IOLink.Smi
     [Flags]
     public enum PortQualityInfo : byte
     {
-        PDOutInvalid = 0b0000_0000,
+        PDOutInvalid = 0b0000_0010,
         PDInInvalid = 0b0000_0001,
     }
 
