@@ -125,7 +125,7 @@ namespace galnoria.com.iqCommLib
     {
       // Before the cache is turned off, any pending response is awaited so none is lost in the
       // switch.
-      if (mode == MST_IsduCacheModeE.MST_ISDU_CACHE_OFF_MODE) protocolCommunicator.WaitODRsp();
+      if (mode == MST_IsduCacheModeE.CACHE_DISABLED) protocolCommunicator.WaitODRsp();
       protocolCommunicator.writeIQCommPar(IQPar.IQParSetIsduCashedMode, new List<byte> { (byte)mode, 0x00 });
     }
   }

@@ -68,6 +68,9 @@ namespace galnoria.com.iqCommLib
         void SetISDUValue(ushort index, byte subindex, List<byte> value);
         List<byte> GetISDUValue(ushort index, byte subindex);
         void removeAllISDU();
+
+        /// <summary>Raised by getMstStatus after it has drained pending events.</summary>
+        event EventHandler<LegacyEventsReadEventArgs>? EventsRead;
     }
 
     /// <summary>

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using galnoria.com.IQCommLib.Services.IoDd.PostProcessing;
-using galnoria.com.iqCommLib.Tools;
-using galnoria.com.IQCommLib.Services.IoDd.Constants;
 
 namespace galnoria.com.iqCommLib.DataTypes
 {

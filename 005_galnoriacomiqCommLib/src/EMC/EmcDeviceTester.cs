@@ -5,7 +5,6 @@ namespace galnoria.com.iqCommLib.EMC
     using System.Collections.Generic;
     using System.Linq;
     using System.Text;
-    using static galnoria.com.iqCommLib.iolWrapper.IOLComm.EMC;
 
     public static class EmcDeviceTester
     {

@@ -120,7 +120,7 @@ public sealed class AsyncLegacySmiClient : IAsyncSmiClient
     {
         if (port != _acceptedPort)
         {
-            throw new SmiException(SmiErrorCode.ErrInvalidPort, ArgBlockId.Port);
+            throw new SmiException(SmiErrorCode.PortNumInvalid, ArgBlockId.JobError);
         }
     }
 
@@ -266,8 +266,8 @@ public sealed class AsyncLegacySmiClient : IAsyncSmiClient
             try
             {
                 // The conversion sits inside the try as well, so a failed read or conversion
-                // leaves 0.
-                cycleTime = CycleTime.FromMs(await _comm.GetMasterCycleTimeAsync().ConfigureAwait(false));
+                // leaves 0. The master counts in 100 µs, so /10 gives ms.
+                cycleTime = CycleTime.FromMs(await _comm.GetMasterCycleTimeAsync().ConfigureAwait(false) / 10.0);
             }
             catch
             {
@@ -333,13 +333,13 @@ public sealed class AsyncLegacySmiClient : IAsyncSmiClient
             // Operate, every part best-effort.
             ushort vendorId = 0;
             uint deviceId = 0;
-            var rate = TransmissionRate.NotConnected;
+            var rate = TransmissionRate.NotDetected;
 
             // Revision defaults to 0x11 (V1.1) and is overwritten only by the
             // Operate-only read below.
             var revision = RevisionId.V11;
 
-            // Outside Operate the IDs stay 0, the rate stays NotConnected and the revision stays
+            // Outside Operate the IDs stay 0, the rate stays NotDetected and the revision stays
             // V1.1.
             if (st.state == global::galnoria.com.IQCommLib.IQMstState.Operate)
             {
@@ -367,7 +367,7 @@ public sealed class AsyncLegacySmiClient : IAsyncSmiClient
                 }
                 catch
                 {
-                    // Best effort: not-connected stands.
+                    // Best effort: not-detected stands.
                 }
 
                 try

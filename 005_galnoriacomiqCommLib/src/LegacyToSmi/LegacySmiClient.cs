@@ -33,9 +33,9 @@ public sealed class LegacySmiClient : ISmiClient
         _comm.EventsRead += OnEventsRead;
     }
 
-    public event EventHandler<EventsReceivedEventArgs> EventsReceived;
+    public event EventHandler<EventsReceivedEventArgs>? EventsReceived;
 
-    private void OnEventsRead(object sender, LegacyEventsReadEventArgs read)
+    private void OnEventsRead(object? sender, LegacyEventsReadEventArgs read)
     {
         var (events, error) = LegacySmiCodec.Events(_acceptedPort, read);
         // Monitor.IsEntered only sees the current thread. Events raised while this thread holds
@@ -72,7 +72,7 @@ public sealed class LegacySmiClient : ISmiClient
     private void EnsurePort(byte port)
     {
         if (port != _acceptedPort)
-            throw new SmiException(SmiErrorCode.PortNumberInvalid, ArgBlockId.PortNumber);
+            throw new SmiException(SmiErrorCode.PortNumInvalid, ArgBlockId.JobError);
     }
 
     private T Invoke<T>(Func<T> action)
@@ -188,9 +188,9 @@ public sealed class LegacySmiClient : ISmiClient
                 var stat = new List<byte>();
                 IQMstStatus mst = _comm.getMstStatus(stat);
                 byte cycleTime = 0;
-                // A failed read leaves 0. This converts through CycleTime.FromMs, while
-                // GetPortStatus reports the raw value clamped to a byte.
-                try { cycleTime = CycleTime.FromMs(_comm.GetMasterCycleTime()); } catch { }
+                // A failed read leaves 0. The master counts in 100 µs, so /10 gives ms for
+                // CycleTime.FromMs, while GetPortStatus reports the raw value clamped to a byte.
+                try { cycleTime = CycleTime.FromMs(_comm.GetMasterCycleTime() / 10.0); } catch { }
                 return LegacySmiCodec.PortConfiguration(mst, cycleTime);
             }
         });
@@ -235,9 +235,9 @@ public sealed class LegacySmiClient : ISmiClient
                 byte pdOutLen = 0;
                 try { pdOutLen = (byte)Math.Min(_comm.GetPdOutLength(out _), 255); } catch { }
                 ushort vendorId = 0; uint deviceId = 0;
-                TransmissionRate rate = TransmissionRate.notDetected; RevisionId rev = RevisionId.noDeviceConnected;
-                // Outside Operate, the ids stay 0, the rate notDetected and the revision
-                // noDeviceConnected.
+                TransmissionRate rate = TransmissionRate.NotDetected; RevisionId rev = default;
+                // Outside Operate, the ids stay 0, the rate NotDetected and the revision 0
+                // (no device).
                 if (mst.state == IQMstState.Operate)    // Identität nur im Operate lesen
                 {
                     TryReadDeviceIds(out vendorId, out deviceId);

@@ -26,55 +26,55 @@ internal static class LegacySmiCodec
     /// <summary>Maximum number of events drained per legacy read.</summary>
     public const int MaxEventsPerRead = 8;
 
-    /// <summary>Gadget Ident directly supplies the master's IDs; the revision is reported as 0.</summary>
+    /// <summary>Gadget Ident directly supplies the master's IDs; the master type is reported as 0 (unspecific).</summary>
     public static MasterIdentResult MasterIdentification(IQGadgetID gadgetId) => new(
-        MasterVendorId: Iq2VendorId,
-        MasterDeviceId: (uint)gadgetId,
-        Revision: 0,
-        SupportedPortModes: 0x04,
-        SupportedModemodes: 0x00,
-        PortNumbers: 0x01,
-        WakeupRetries: new byte[] { 0x01 });
+        VendorId: Iq2VendorId,
+        MasterId: (uint)gadgetId,
+        MasterType: 0,
+        Features1: 0x04,
+        Features2: 0x00,
+        MaxNumberOfPorts: 0x01,
+        PortTypes: new byte[] { 0x01 });
 
     /// <summary>
     /// Only the state is reverse-mapped; the remaining fields
     /// (VendorId, DeviceId, ValidationBackup, IqBehavior) are reported as 0.
     /// </summary>
     public static PortConfigResult PortConfiguration(IQMstStatus st, byte cycleTime) => new(
-        OperationState: ReverseMapState(st.state),
+        PortMode: ReverseMapState(st.state),
         ValidationBackup: 0,
         IqBehavior: 0,
-        CycleTime: cycleTime,
+        PortCycleTime: cycleTime,
         VendorId: 0,
         DeviceId: 0);
 
     /// <summary>
-    /// The mapping does not round-trip: Auto and IoLink both become Auto, and ReverseMapState
-    /// reports a running device as IoLink. Values outside the five modes throw
-    /// ServiceParameterOutOfRange against MasterCommand.
+    /// The mapping does not round-trip: IolAutostart and IolManual both become Auto, and
+    /// ReverseMapState reports a running device as IolManual. Values outside the five modes throw
+    /// ArgBlockValOutOfRange against PortConfigList.
     /// </summary>
     public static IQMstMode MapPortMode(PortMode mode) => mode switch
     {
-        PortMode.Inactive => IQMstMode.Inactive,
-        PortMode.Auto => IQMstMode.Auto,
-        PortMode.IoLink => IQMstMode.Auto,   // driver activates when a device is connected
-        PortMode.Di => IQMstMode.DI,
-        PortMode.Do => IQMstMode.DO,
-        _ => throw new SmiException(SmiErrorCode.ServiceParameterOutOfRange, ArgBlockId.MasterCommand)
+        PortMode.Deactivated => IQMstMode.Inactive,
+        PortMode.IolAutostart => IQMstMode.Auto,
+        PortMode.IolManual => IQMstMode.Auto,   // driver activates when a device is connected
+        PortMode.DiCq => IQMstMode.DI,
+        PortMode.DoCq => IQMstMode.DO,
+        _ => throw new SmiException(SmiErrorCode.ArgBlockValOutOfRange, ArgBlockId.PortConfigList)
     };
 
     /// <summary>
-    /// CheckFault and any unlisted state read back as Inactive. MapState reports these as NoDevice
+    /// CheckFault and any unlisted state read back as Deactivated. MapState reports these as NoDevice
     /// instead.
     /// </summary>
     private static PortMode ReverseMapState(IQMstState state) => state switch
     {
-        IQMstState.Inactive    => PortMode.Inactive,
-        IQMstState.DI          => PortMode.Di,
-        IQMstState.DO          => PortMode.Do,
-        IQMstState.Operate     => PortMode.IoLink,
-        IQMstState.Preoperate  => PortMode.IoLink,   // handshake in progress -> report IOLINK
-        _                      => PortMode.Inactive
+        IQMstState.Inactive    => PortMode.Deactivated,
+        IQMstState.DI          => PortMode.DiCq,
+        IQMstState.DO          => PortMode.DoCq,
+        IQMstState.Operate     => PortMode.IolManual,
+        IQMstState.Preoperate  => PortMode.IolManual,   // handshake in progress -> report IOLINK
+        _                      => PortMode.Deactivated
     };
 
     /// <summary>
@@ -92,11 +92,11 @@ internal static class LegacySmiCodec
         var portQuality = (PortQualityInfo)0;
         if (st.isPDInInvalid)
         {
-            portQuality |= PortQualityInfo.PDInValid;
+            portQuality |= PortQualityInfo.PDInInvalid;
         }
         if (st.isPDOutInvalid)
         {
-            portQuality |= PortQualityInfo.PDOutValid;
+            portQuality |= PortQualityInfo.PDOutInvalid;
         }
 
         return new PortStatusResult(
@@ -105,10 +105,10 @@ internal static class LegacySmiCodec
             RevisionId: revision,
             TransmissionRate: rate,
             MasterCycleTime: masterCycleTime,
-            PDInLength: inputLen,
-            PDOutLength: outputLen,
-            ExtVendorId: vendorId,
-            ExtDeviceId: deviceId,
+            InputDataLength: inputLen,
+            OutputDataLength: outputLen,
+            VendorId: vendorId,
+            DeviceId: deviceId,
             DiagEntries: []);
     }
 
@@ -124,11 +124,11 @@ internal static class LegacySmiCodec
     public static TransmissionRate Rate(List<byte> raw) =>
         raw.Count < 1 || raw[0] > 2 ? TransmissionRate.NotDetected : (TransmissionRate)(raw[0] + 1);
 
-    /// <summary>1 byte raw -> RevisionId (10.4.3), truncated to standard. Errors fold into NotAvailable.</summary>
+    /// <summary>1 byte raw -> RevisionId (10.4.3), truncated to standard. Errors fold into 0 (not available).</summary>
     public static RevisionId Revision(List<byte> raw) =>
         raw.Count >= 1 && raw[0] is 0x10 or 0x11
             ? (RevisionId)raw[0]
-            : RevisionId.NotAvailable;
+            : default;
 
     /// <summary>
     /// CheckFault and any unlisted state both report NoDevice, so a port fault is indistinguishable
@@ -136,11 +136,11 @@ internal static class LegacySmiCodec
     /// </summary>
     public static PortStatusInfo MapState(IQMstState state) => state switch
     {
-        IQMstState.Inactive => PortStatusInfo.PortDeactivated,
-        IQMstState.DI => PortStatusInfo.DIAvailable,
-        IQMstState.DO => PortStatusInfo.DOAvailable,
-        IQMstState.Preoperate => PortStatusInfo.ModeEntered,             // handshake
-        IQMstState.Operate => PortStatusInfo.OperationsReady,
+        IQMstState.Inactive => PortStatusInfo.Deactivated,
+        IQMstState.DI => PortStatusInfo.DiCq,
+        IQMstState.DO => PortStatusInfo.DoCq,
+        IQMstState.Preoperate => PortStatusInfo.Reserved_3,             // handshake: SMI code 3, PREOPERATE
+        IQMstState.Operate => PortStatusInfo.Operate,
         IQMstState.CheckFault => PortStatusInfo.NoDevice,
         _ => PortStatusInfo.NoDevice
     };
@@ -191,8 +191,8 @@ internal static class LegacySmiCodec
         0x00 => throw new NotSupportedException(
             $"{nameof(LegacySmiClient)} does not support timed PortPower off " +
             "(mode 0x00); legacy supports only permanent on/off."),
-        _ => throw new SmiException(SmiErrorCode.ServiceParameterOutOfRange,
-                               ArgBlockId.SetPortPower)
+        _ => throw new SmiException(SmiErrorCode.ArgBlockValOutOfRange,
+                               ArgBlockId.PortPowerOffOn)
     };
 
     /// <summary>Whether the port power is switched by command; not on IQLink.</summary>
@@ -255,66 +255,67 @@ internal static class LegacySmiCodec
         // raw cause to log.
         if (ex is IQCommException c)
         {
-            // Codes not listed also become GeneralProtocolError.
+            // Codes not listed also become ComErr.
             return new SmiException(c.ErrCode switch
             {
-                0x1201 or 0x1202 or 0x1203 => SmiErrorCode.GeneralProtocolError,
-                0x1501 => SmiErrorCode.GeneralModuleError,
-                0x1652 or 0x1653 or 0x1654 => SmiErrorCode.ModeChangeActive,
-                _ => SmiErrorCode.GeneralProtocolError
-            }, ArgBlockId.CallNotExecuted, ex);
+                0x1201 or 0x1202 or 0x1203 => SmiErrorCode.ComErr,
+                0x1501 => SmiErrorCode.ServiceNotSupported,
+                0x1652 or 0x1653 or 0x1654 => SmiErrorCode.ServiceTempUnavailable,
+                _ => SmiErrorCode.ComErr
+            }, ArgBlockId.JobError, ex);
         }
 
         // Guards against a null Message so the StartsWith checks below cannot throw.
         var msg = ex.Message ?? string.Empty;
         const string prefix = "IO-Link ISDU error 0x";
         // Exactly four hex digits must follow the prefix. Example: "IO-Link ISDU error 0x1704"
-        // parses to 0x1704 = 5892, which maps to ServiceIsNotSupported.
+        // parses to 0x1704 = 5892, which maps to AppDev.
         if (msg.StartsWith(prefix, StringComparison.Ordinal) &&
             msg.Length >= prefix.Length + 4 &&
             ushort.TryParse(msg.AsSpan(prefix.Length, 4), NumberStyles.HexNumber,
                 CultureInfo.InvariantCulture, out var acCode))
         {
             var smi = MapLegacyIsduErrorCode(acCode);
-            // Every parsed ISDU error uses IndexNotWriteable, whether the failing call was a read
+            // Every parsed ISDU error uses OnRequestData, whether the failing call was a read
             // or a write.
-            return new SmiException(smi, ArgBlockId.IndexNotWriteable, ex);
+            return new SmiException(smi, ArgBlockId.OnRequestData, ex);
         }
         if (msg == "ISDU timeout")
         {
-            // An ISDU timeout is reported as the port not being operational.
-            return new SmiException(SmiErrorCode.PortNotOperational,
-                ArgBlockId.IndexNotWriteable, ex); 
+            // An ISDU timeout is reported as the SMI ISDU service timeout.
+            return new SmiException(SmiErrorCode.IServiceTimeout,
+                ArgBlockId.OnRequestData, ex); 
         }
 
         if (msg.StartsWith("Timeout. Cannot change mode", StringComparison.Ordinal))
         {
-            return new SmiException(SmiErrorCode.ModeChangeActive,
-                ArgBlockId.MasterCommand, ex);
+            return new SmiException(SmiErrorCode.ServiceTempUnavailable,
+                ArgBlockId.PortConfigList, ex);
         }
 
-        return new SmiException(SmiErrorCode.GeneralProtocolError,
-            ArgBlockId.CallNotExecuted, ex);
+        return new SmiException(SmiErrorCode.ComErr,
+            ArgBlockId.JobError, ex);
     }
 
     /// <summary>
-    /// The keys are the parsed hex values in decimal: 5892 = 0x1704 through 5904 = 0x1710.
+    /// The keys are the parsed hex values in decimal: 5892 = 0x1704 through 5904 = 0x1710, each
+    /// mapped to the ISDU error type that IQCommErrorCodes describes for it.
     /// </summary>
     private static SmiErrorCode MapLegacyIsduErrorCode(ushort code) => code switch
     {
-        5892 => SmiErrorCode.ServiceIsNotSupported,
-        5893 => SmiErrorCode.AccessDeniedReadOnly,
-        5894 => SmiErrorCode.ParameterValueDoesNotMatch,
-        5895 => SmiErrorCode.ParameterValueDoesNotMatch,
-        5896 => SmiErrorCode.ParameterValueLessThanSmallestValue,
-        5897 => SmiErrorCode.ParameterValueGreaterThanBiggestValue,
-        5898 => SmiErrorCode.DataLengthUnderrun,
-        5899 => SmiErrorCode.DataLengthOverrun,
-        5900 => SmiErrorCode.ParameterValueBelowLimit,
-        5901 => SmiErrorCode.ParameterValueAboveLimit,
-        5902 => SmiErrorCode.ParameterValueOutOfRange,
-        5903 => SmiErrorCode.FunctionTemporarilyUnavailable,
-        5904 => SmiErrorCode.IndexNotAvailable,
-        _    => SmiErrorCode.ServiceIsNotSupported                  // anything unseen
+        5892 => SmiErrorCode.AppDev,
+        5893 => SmiErrorCode.IdxNotAvail,
+        5894 => SmiErrorCode.ServNotAvailDevCtrl,
+        5895 => SmiErrorCode.IdxNotAccessible,
+        5896 => SmiErrorCode.SubIdxNotAvail,
+        5897 => SmiErrorCode.ParValOutOfRng,
+        5898 => SmiErrorCode.ValLenUndRun,
+        5899 => SmiErrorCode.ValLenOvRun,
+        5900 => SmiErrorCode.ParValLtLim,
+        5901 => SmiErrorCode.ParValGtLim,
+        5902 => SmiErrorCode.FuncNotAvail,
+        5903 => SmiErrorCode.FuncUnavailTemp,
+        5904 => SmiErrorCode.ParSetInconsist,
+        _    => SmiErrorCode.ServiceNotSupported                  // anything unseen
     };
 }
