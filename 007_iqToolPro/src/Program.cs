@@ -13,6 +13,7 @@ public class Program
 
         // One open IO-Link master.
         builder.Services.AddSingleton<IMasterConnection, IoLinkConnectionService>();
+        builder.Services.AddSingleton<MasterEventLog>();
 
         builder.Services.AddSingleton<IoddFinderKeyProvider>();
         builder.Services.AddSingleton<IIoddCache, IoddDownloadCache>();

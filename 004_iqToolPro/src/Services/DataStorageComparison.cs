@@ -1,4 +1,3 @@
-using galnoria.com.iqCommLib.Utils.IOLink.Device;
 using galnoria.com.iqCommLib.Utils.IOLink.Smi;
 
 namespace iqToolPro.Services;

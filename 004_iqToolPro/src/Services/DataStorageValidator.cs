@@ -340,7 +340,7 @@ public sealed class DataStorageValidator : IValidationRunner
                 "1.2" => await SetAutostartAsync(details, ct),
                 "1.3" => await WaitForAutostartOperateAsync(details, ct),
                 "2.1" => await RememberIdsAsync(details, ct),
-                "2.2" => await SwitchForTestAsync(ValidationBackup.BackupRestore, details, ct),
+                "2.2" => await SwitchForTestAsync(ValidationBackup.CompatibleDeviceBackup, details, ct),
                 "2.3" => await WaitForOperateAsync(details, ct),
                 "3.1" => await ReadMasterAsync(details, ct),
                 "3.2" => await ReadDeviceAsync(details, ct),
@@ -351,7 +351,7 @@ public sealed class DataStorageValidator : IValidationRunner
                 "4.4" => await ReadMasterAsync(details, ct),
                 "4.5" => await CompareNewValuesAsync(details, ct),
                 "5.1" => await RememberOriginalsAsync(details, ct),
-                "5.2" => await SwitchForTestAsync(ValidationBackup.Restore, details, ct),
+                "5.2" => await SwitchForTestAsync(ValidationBackup.CompatibleDeviceRestore, details, ct),
                 "5.3" => await WaitForOperateAsync(details, ct),
                 "6.1" => await ReadMasterAsync(details, ct),
                 "6.2" => await ReadDeviceAsync(details, ct),
@@ -408,7 +408,7 @@ public sealed class DataStorageValidator : IValidationRunner
                 + $"Vendor ID {readback.VendorId}, Device ID {readback.DeviceId}, which AUTOSTART does not use"));
         return Pass(
             $"{PortModeName(wanted.PortMode)}, {BackupName(wanted.ValidationBackup)}"
-                + (wanted.PortMode == PortMode.Manual
+                + (wanted.PortMode == PortMode.IolManual
                     ? $", Vendor ID {wanted.VendorId}, Device ID {wanted.DeviceId}."
                     : "."),
             details);
@@ -419,7 +419,7 @@ public sealed class DataStorageValidator : IValidationRunner
     /// and IDs, so for it only port mode, IQ behaviour and cycle time are compared.
     /// </summary>
     private static bool Applied(PortConfigResult wanted, PortConfigResult readback) =>
-        wanted.PortMode != PortMode.Autostart
+        wanted.PortMode != PortMode.IolAutostart
             ? readback == wanted
             : readback.PortMode == wanted.PortMode
                 && readback.IqBehavior == wanted.IqBehavior
@@ -456,7 +456,7 @@ public sealed class DataStorageValidator : IValidationRunner
         details.Add(new ValidationStep("validation & backup", BackupName(_found.ValidationBackup)));
         details.Add(new ValidationStep("vendor ID", $"{_found.VendorId}"));
         details.Add(new ValidationStep("device ID", $"{_found.DeviceId}"));
-        return _found.PortMode == PortMode.Autostart
+        return _found.PortMode == PortMode.IolAutostart
             ? Pass("Port mode is AUTOSTART.", details)
             : Pass($"Port mode is {PortModeName(_found.PortMode)}, not AUTOSTART — 1.2 sets it.", details);
     }
@@ -467,13 +467,13 @@ public sealed class DataStorageValidator : IValidationRunner
     {
         // _found is set in 1.1. 1.2 runs only after 1.1 returned, because 1.1 either passes or
         // throws, and a throw is a failure that stops the run.
-        if (_found!.PortMode == PortMode.Autostart)
+        if (_found!.PortMode == PortMode.IolAutostart)
             return Pass("Not needed: port mode is already AUTOSTART.", details);
 
         // AUTOSTART does not use validation or IDs, so NoDeviceCheck and zero IDs are written. IQ
         // behaviour and cycle time are kept as found.
         var wanted = new PortConfigResult(
-            PortMode.Autostart, ValidationBackup.NoDeviceCheck,
+            PortMode.IolAutostart, ValidationBackup.NoDeviceCheck,
             _found.IqBehavior, _found.PortCycleTime, 0, 0);
         // Set before the write, so 1.3 waits for a restart even when the write threw.
         _autostartWritten = true;
@@ -528,7 +528,7 @@ public sealed class DataStorageValidator : IValidationRunner
 
     /// <summary>MANUAL with the remembered IDs; IQ behaviour and PortCycleTime as remembered.</summary>
     private PortConfigResult Manual(ValidationBackup backup) => new(
-        PortMode.Manual, backup, _before!.IqBehavior, _before.PortCycleTime,
+        PortMode.IolManual, backup, _before!.IqBehavior, _before.PortCycleTime,
         _vendorId, _deviceId);
 
     /// <summary>
@@ -1113,20 +1113,20 @@ public sealed class DataStorageValidator : IValidationRunner
     private static string PortModeName(PortMode mode) => mode switch
     {
         PortMode.Deactivated => "DEACTIVATED",
-        PortMode.Manual => "MANUAL",
-        PortMode.Autostart => "AUTOSTART",
-        PortMode.DiOnCQ => "DI on C/Q",
-        PortMode.DoOnCQ => "DO on C/Q",
+        PortMode.IolManual => "MANUAL",
+        PortMode.IolAutostart => "AUTOSTART",
+        PortMode.DiCq => "DI on C/Q",
+        PortMode.DoCq => "DO on C/Q",
         _ => $"port mode 0x{(byte)mode:X2}",
     };
 
     private static string BackupName(ValidationBackup backup) => backup switch
     {
         ValidationBackup.NoDeviceCheck => "No device check",
-        ValidationBackup.CheckWithoutBackup => "Type compatible Device V1.0",
-        ValidationBackup.CheckBackupAndRestore => "Type compatible Device V1.1",
-        ValidationBackup.BackupRestore => "Type compatible Device V1.1, Backup + Restore",
-        ValidationBackup.Restore => "Type compatible Device V1.1, Restore",
+        ValidationBackup.TypeCompatibleV10 => "Type compatible Device V1.0",
+        ValidationBackup.TypeCompatibleV11 => "Type compatible Device V1.1",
+        ValidationBackup.CompatibleDeviceBackup => "Type compatible Device V1.1, Backup + Restore",
+        ValidationBackup.CompatibleDeviceRestore => "Type compatible Device V1.1, Restore",
         _ => $"Validation&Backup 0x{(byte)backup:X2}",
     };
 
@@ -1136,8 +1136,8 @@ public sealed class DataStorageValidator : IValidationRunner
         PortStatusInfo.Deactivated => "DEACTIVATED",
         PortStatusInfo.PortDiag => "PORT_DIAG",
         PortStatusInfo.Operate => "OPERATE",
-        PortStatusInfo.DiC_Q => "DI_C/Q",
-        PortStatusInfo.DoC_Q => "DO_C/Q",
+        PortStatusInfo.DiCq => "DI_C/Q",
+        PortStatusInfo.DoCq => "DO_C/Q",
         _ => $"0x{(byte)status:X2}",
     };
 

@@ -20,8 +20,8 @@ public static class DeviceEventCodes
     /// </summary>
     private static readonly Dictionary<ushort, EventCodeText> SpecificationOnly = new()
     {
-        [0xFF91] = new EventCodeText(Name: "Data Storage upload request (\"DS_UPLOAD_REQ\")",
-            Description: "internal, not visible to user"),
+        [0xFF91] = new EventCodeText(Definition: "Data Storage upload request (\"DS_UPLOAD_REQ\")",
+            Action: "internal, not visible to user"),
     };
 
     /// <summary>
@@ -42,7 +42,7 @@ public static class DeviceEventCodes
             if (name is not null)
             {
                 var description = definitions.Texts.Get(found.Description, language);
-                return new EventCodeText(Name: name, Description: description);
+                return new EventCodeText(Definition: name, Action: description);
             }
         }
 
@@ -65,10 +65,10 @@ public static class DeviceEventCodes
 
     private static readonly (ushort Low, ushort High, EventCodeText Text)[] Ranges =
     [
-        (0x1800, 0x18FF, new EventCodeText(Name: "Vendor specific", Description: "described in the device's IODD")),
-        (0x8CA0, 0x8DFF, new EventCodeText(Name: "Vendor specific", Description: "described in the device's IODD")),
-        (0xB000, 0xB0FF, new EventCodeText(Name: "Reserved for Safety extensions", Description: null)),
-        (0xB100, 0xBFFF, new EventCodeText(Name: "Reserved for profiles", Description: null)),
-        (0xFFB0, 0xFFB7, new EventCodeText(Name: "Reserved for Wireless extensions", Description: null)),
+        (0x1800, 0x18FF, new EventCodeText(Definition: "Vendor specific", Action: "described in the device's IODD")),
+        (0x8CA0, 0x8DFF, new EventCodeText(Definition: "Vendor specific", Action: "described in the device's IODD")),
+        (0xB000, 0xB0FF, new EventCodeText(Definition: "Reserved for Safety extensions", Action: null)),
+        (0xB100, 0xBFFF, new EventCodeText(Definition: "Reserved for profiles", Action: null)),
+        (0xFFB0, 0xFFB7, new EventCodeText(Definition: "Reserved for Wireless extensions", Action: null)),
     ];
 }

@@ -31,7 +31,7 @@ public sealed class DeviceValidator : IValidationRunner
     /// Only a timeout counts as the device being gone; every other error code stays a per-case
     /// finding and the run goes on.
     /// </summary>
-    internal static readonly SmiErrorCode[] Unreachable = { SmiErrorCode.Timeout };
+    internal static readonly SmiErrorCode[] Unreachable = { SmiErrorCode.IServiceTimeout };
 
     private const ushort VendorNameIndex = 16;
     private const ushort DetailedDeviceStatusIndex = 37;
@@ -175,7 +175,7 @@ public sealed class DeviceValidator : IValidationRunner
         var outOfRange = IoddValueProbe.OutOfRange(row.Datatype);
         // A range case is dropped when the type makes an out-of-range value impossible or
         // meaningless. Any other reason for having no probe is kept, as a skip with that reason.
-        if (outOfRange.Found || outOfRange.Refusal is not (IoddProbeRefusal.OwnsItsValues or IoddProbeRefusal.NoLimitsToExceed or IoddProbeRefusal.NotInteger))
+        if (outOfRange.Found || outOfRange.Refusal is not (IoddProbeRefusal.ConstraintsCoverType or IoddProbeRefusal.NoConstraints or IoddProbeRefusal.UnsupportedDatatype))
         {
             yield return new ValidationCase
             {
@@ -469,7 +469,7 @@ public sealed class DeviceValidator : IValidationRunner
         {
             VariableId = "V_VendorName",
             Index = VendorNameIndex,
-            Datatype = new IoddStringType(64, StringEncoding.Iso88591),
+            Datatype = new IoddStringType(64, StringEncoding.Ascii),
             Access = AccessRights.ReadOnly,
             Name = "VendorName",
         };
@@ -962,7 +962,7 @@ public sealed class DeviceValidator : IValidationRunner
                         x.ErrorCode, expected: Show(row, candidate.Value!), steps: steps),
                 // The device refused on length: its treatment of the declared width disagrees
                 // with the declaration.
-                SmiErrorCode.AppParmTooLong or SmiErrorCode.AppParmTooShort
+                SmiErrorCode.ValLenOvRun or SmiErrorCode.ValLenUndRun
                     => Fail($"The device rejected the declared width of this parameter ({x.ErrorCode}).",
                         x.ErrorCode, expected: Show(row, candidate.Value!), steps: steps),
                 _ => Classify(x, variable, "write") with { Steps = steps },
@@ -1021,7 +1021,7 @@ public sealed class DeviceValidator : IValidationRunner
                     => Pass("The device refused " + Show(row, probe.Value!) + ", as it should.",
                         expected: "refused", actual: $"{x.ErrorCode}") with
                     { ErrorCode = x.ErrorCode },
-                SmiErrorCode.AppParmTooLong or SmiErrorCode.AppParmTooShort
+                SmiErrorCode.ValLenOvRun or SmiErrorCode.ValLenUndRun
                     => Warn("The device refused " + Show(row, probe.Value!) + " on length rather than "
                         + "on value, so it did not range-check the parameter.", x.ErrorCode),
                 _ => Warn($"The device refused {Show(row, probe.Value!)} with {x.ErrorCode}; expected "
@@ -1072,9 +1072,9 @@ public sealed class DeviceValidator : IValidationRunner
         // can honour one side and mishandle the other.
         var attempts = new List<(byte[] Octets, SmiErrorCode Expected)>();
         if (IoddValueProbe.OverLength(text) is { } over)
-            attempts.Add((over, SmiErrorCode.AppParmTooLong));
+            attempts.Add((over, SmiErrorCode.ValLenOvRun));
         if (IoddValueProbe.UnderLength(text) is { } under)
-            attempts.Add((under, SmiErrorCode.AppParmTooShort));
+            attempts.Add((under, SmiErrorCode.ValLenUndRun));
         if (attempts.Count == 0)
             return Skip("the description declares no length this parameter can be sent past.");
 
@@ -1301,7 +1301,7 @@ public sealed class DeviceValidator : IValidationRunner
                 => mandatory
                     ? Fail($"The device does not implement this mandatory parameter ({ex.ErrorCode}).", ex.ErrorCode)
                     : Warn($"The device does not implement this parameter ({ex.ErrorCode}).", ex.ErrorCode),
-            SmiErrorCode.AccessDenied
+            SmiErrorCode.IdxNotAccessible
                 => Warn($"The device denied access to this parameter ({ex.ErrorCode}); it may be locked, "
                     + "or read-only in a way the description does not say.", ex.ErrorCode),
             SmiErrorCode.ServNotAvail or SmiErrorCode.ServNotAvailLocCtrl or SmiErrorCode.ServNotAvailDevCtrl

@@ -17,6 +17,11 @@ public interface IMasterConnection
     /// Which client is on the line.
     ClientKind ActiveClient { get; }
 
+    /// The master's name, firmware version and serial number. <c>null</c> when not known.
+    string? MasterName { get; }
+    string? FirmwareVersion { get; }
+    string? SerialNumber { get; }
+
     /// What the connection is doing, in words. Empty when there is nothing to say.
     string Progress { get; }
     /// <summary>

@@ -44,8 +44,8 @@ public sealed record ParameterRow
     /// Unique per variable and subindex, so fields of one record can share a variable id.
     /// </summary>
     public string Key                      => $"{VariableId}:{Subindex}";
-    public bool IsWritable                 => Access != AccessRights.RO;
-    public bool IsReadable                 => Access != AccessRights.WO;
+    public bool IsWritable                 => Access != AccessRights.ReadOnly;
+    public bool IsReadable                 => Access != AccessRights.WriteOnly;
 
     /// <summary>Only values added by name are listed. A range of values is shown as a number, not a menu.</summary>
     public bool IsEnumeration              => Datatype is IoddSimpleDatatype { SingleValues.Count: > 0, ValueRanges.Count: 0 };

@@ -1,6 +1,4 @@
 using System.Numerics;
-using iqCommLib.Meas;
-using iqToolPro.Parameters;
 
 namespace iqToolPro.Services;
 

@@ -1,6 +1,5 @@
 using galnoria.com.iqCommLib.Utils.IOLink.Smi;
 using galnoria.com.braroLia.Resolution;
-using iqToolPro.Shared;
 
 namespace iqToolPro.Services;
 

@@ -105,8 +105,7 @@ public sealed class RestoringRunner : IValidationRunner
         starting?.Report(restore);
         // The with { } copy lets CaseId be set without touching the object that RestoreAllAsync
         // returned.
-        var restoreResult = await RestoreAllAsync() with { };
-        restoreResult.CaseId = restore.Id;
+        var restoreResult = await RestoreAllAsync() with { CaseId = restore.Id };
         progress.Report(restoreResult);
 
         if (runFailure != null)

@@ -54,7 +54,7 @@ public static class SignalCatalog
     //  PD In of the default layout: one signal per shown record item, or one for the whole item.
     private static void AddProcessDataIn( ResolvedDevice device, List<SignalDescriptor> signals )
     {
-        IoddProcessData? layout = IoddProcessDataDecoder.SelectLayout( device, codePage: 0, ProcessDataDirection.In );
+        IoddProcessData? layout = IoddProcessDataDecoder.SelectLayout( device, bitLength: 0, ProcessDataDirection.In );
         IoddProcessDataItem? pdIn = layout?.In;
         if ( pdIn is null )
             return;

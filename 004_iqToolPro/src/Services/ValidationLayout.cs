@@ -1,4 +1,3 @@
-using iqToolPro.Services.Ui;
 
 namespace iqToolPro.Services;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
-using iqToolPro.Services.Ui;
 
 namespace iqToolPro.Services;
 

@@ -16,6 +16,9 @@ public sealed class ValidationRunInfo
     /// <summary>The serial port the master was reached through, if any.</summary>
     public string? MasterSerialPort { get; init; }
 
+    /// <summary>The master's name, when the connection knows it.</summary>
+    public string? MasterName { get; init; }
+
     /// <summary>The device's vendor ID — pinned from the first operating status the
     /// port reports.</summary>
     public ushort? VendorId { get; set; }

@@ -163,8 +163,8 @@ public class Dashboard : ComponentBase, IDisposable
         {
             // The IODD as a dashboard.
             _layout = Catalog.Sample(device);
-            // The sample is kept with retargeted false and _unsaved stays as Get left it.
-            Dashboards.Keep(_layout, retargeted: false);
+            // The sample is kept with unsaved false and _unsaved stays as Get left it.
+            Dashboards.Keep(_layout, unsaved: false);
             _message = "A sample dashboard was built from the device's IODD. Edit changes it; Save to file keeps it.";
         }
 

@@ -324,8 +324,8 @@ public partial class Port : ComponentBase, IDisposable
     private static string PortModeLabel(PortMode m) => m switch
     {
         PortMode.Deactivated     => "Deactivated (0x00)",
-        PortMode.IoLinkManual    => "IO-Link Manual (0x01)",
-        PortMode.IoLinkAutostart => "IO-Link Autostart (0x02)",
+        PortMode.IolManual       => "IO-Link Manual (0x01)",
+        PortMode.IolAutostart    => "IO-Link Autostart (0x02)",
         PortMode.DiCq            => "DI on C/Q (0x03)",
         PortMode.DoCq            => "DO on C/Q (0x04)",
         _                        => m.ToString(),
@@ -333,17 +333,17 @@ public partial class Port : ComponentBase, IDisposable
 
     private static string ValidationLabel(ValidationBackup v) => v switch
     {
-        ValidationBackup.NoCheck           => "No check (0x00)",
+        ValidationBackup.NoDeviceCheck     => "No check (0x00)",
         ValidationBackup.TypeCompatibleV10 => "Type compatible V1.0 (0x01)",
         ValidationBackup.TypeCompatibleV11 => "Type compatible V1.1 (0x02)",
-        ValidationBackup.BackupRestore     => "Compatible + Backup & Restore (0x03)",
-        ValidationBackup.RestoreOnly       => "Compatible + Restore only (0x04)",
+        ValidationBackup.CompatibleDeviceBackup  => "Compatible + Backup & Restore (0x03)",
+        ValidationBackup.CompatibleDeviceRestore => "Compatible + Restore only (0x04)",
         _                                  => v.ToString(),
     };
 
     private static string IqLabel(IqBehavior iq) => iq switch
     {
-        IqBehavior.NotSupported  => "No support (0x00)",
+        IqBehavior.NoSupport     => "No support (0x00)",
         IqBehavior.DigitalInput  => "Digital Input (0x01)",
         IqBehavior.DigitalOutput => "Digital Output (0x02)",
         _                        => iq.ToString(),
@@ -358,7 +358,7 @@ public partial class Port : ComponentBase, IDisposable
         PortStatusInfo.NoDevice    => "text-bg-danger",
         PortStatusInfo.Deactivated => "text-bg-secondary",
         PortStatusInfo.PortDiag    => "text-bg-warning",
-        PortStatusInfo.PreOperate  => "text-bg-danger",
+        PortStatusInfo.Reserved_3  => "text-bg-danger",
         PortStatusInfo.Operate     => "text-bg-success",
         PortStatusInfo.DiCq        => "text-bg-primary",
         PortStatusInfo.DoCq        => "text-bg-primary",
@@ -383,7 +383,7 @@ public partial class Port : ComponentBase, IDisposable
     private static IEnumerable<(string Label, bool Set)> QualityFlags(
         PortQualityInfo q)
     {
-        yield return q.HasFlag(PortQualityInfo.PdInInvalid)
+        yield return q.HasFlag(PortQualityInfo.PDInInvalid)
             ? ("PDIn invalid", true)
             : ("PDIn valid", false);
         // Bit 0x02 of the quality byte is tested by value because the shown code has no named flag
@@ -396,17 +396,17 @@ public partial class Port : ComponentBase, IDisposable
 
     private static string RevisionLabel(RevisionId r) => r switch
     {
-        RevisionId.V1_0 => "V1.0",
-        RevisionId.V1_1 => "V1.1",
+        RevisionId.V10  => "V1.0",
+        RevisionId.V11  => "V1.1",
         _               => $"0x{(byte)r:X2}",
     };
 
     private static string TransmissionRateLabel(TransmissionRate t) => t switch
     {
-        TransmissionRate.TransmissionRateNotDetected => "Not detected",
-        TransmissionRate.COM1                        => "COM1 — 4.8 kBaud",
-        TransmissionRate.COM2                        => "COM2 — 38.4 kBaud",
-        TransmissionRate.COM3                        => "COM3 — 230.4 kBaud",
+        TransmissionRate.NotDetected                 => "Not detected",
+        TransmissionRate.Com1                        => "COM1 — 4.8 kBaud",
+        TransmissionRate.Com2                        => "COM2 — 38.4 kBaud",
+        TransmissionRate.Com3                        => "COM3 — 230.4 kBaud",
         _                                            => $"0x{(byte)t:X2}",
     };
 

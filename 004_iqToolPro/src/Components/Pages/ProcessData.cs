@@ -245,7 +245,7 @@ public partial class ProcessData : ComponentBase, IDisposable
         if (iodd is null) return 0;
         // The layout is selected with the value 0 as given; any other selector-dependent layout is
         // not considered here.
-        IoddProcessDataItem? layout = IoddProcessDataDecoder.SelectLayout(iodd.Device, 0, ProcessDataDirection.Output)?.Out;
+        IoddProcessDataItem? layout = IoddProcessDataDecoder.SelectLayout(iodd.Device, 0, ProcessDataDirection.Out)?.Out;
         return layout is null ? 0 : (layout.BitLength + 7) / 8;
     }
 
@@ -299,11 +299,11 @@ public partial class ProcessData : ComponentBase, IDisposable
                     pdIn = await smi.GetPDInAsync(port);
                     pdOut = await smi.GetPDInOutAsync(port);
                 }
-                else if (status.PortStatusInfo == PortStatusInfo.DiOnCq && !Connection.IsLegacy)
+                else if (status.PortStatusInfo == PortStatusInfo.DiCq && !Connection.IsLegacy)
                 {
                     diCqRaw = await smi.GetPDInIQAsync(port);
                 }
-                else if (status.PortStatusInfo == PortStatusInfo.DoOnCq && !Connection.IsLegacy)
+                else if (status.PortStatusInfo == PortStatusInfo.DoCq && !Connection.IsLegacy)
                 {
                     doCqRead = await smi.PDReadbackOutIQAsync(port);
                 }
@@ -333,9 +333,9 @@ public partial class ProcessData : ComponentBase, IDisposable
                     }
                     // DI and DO readbacks are assigned even when null (the legacy client skips the
                     // read), so a stale value from a previous mode is not shown.
-                    if (status.PortStatusInfo == PortStatusInfo.DiOnCq)
+                    if (status.PortStatusInfo == PortStatusInfo.DiCq)
                         _diCqRaw = diCqRaw;
-                    else if (status.PortStatusInfo == PortStatusInfo.DoOnCq)
+                    else if (status.PortStatusInfo == PortStatusInfo.DoCq)
                         _doCqReadback = doCqRead;
                     StateHasChanged();
                 });
@@ -370,8 +370,8 @@ public partial class ProcessData : ComponentBase, IDisposable
     private static string StatusBadgeClass(PortStatusInfo s) => s switch
     {
         PortStatusInfo.Operate  => "text-bg-success",
-        PortStatusInfo.DiOnCq   => "text-bg-primary",
-        PortStatusInfo.DoOnCq   => "text-bg-primary",
+        PortStatusInfo.DiCq   => "text-bg-primary",
+        PortStatusInfo.DoCq   => "text-bg-primary",
         _                       => "text-bg-secondary",
     };
 
@@ -381,8 +381,8 @@ public partial class ProcessData : ComponentBase, IDisposable
         PortStatusInfo.Deactivated    => "Deactivated",
         PortStatusInfo.PortDiag       => "Port diagnostic",
         PortStatusInfo.Operate        => "Operate",
-        PortStatusInfo.DiOnCq         => "DI on C/Q",
-        PortStatusInfo.DoOnCq         => "DO on C/Q",
+        PortStatusInfo.DiCq         => "DI on C/Q",
+        PortStatusInfo.DoCq         => "DO on C/Q",
         _                             => $"0x{(byte)s:X2}",
     };
 }

@@ -76,7 +76,7 @@ public sealed class DailyLogFile : ILogFile
         }
     }
 
-    public (string Name, byte[] Content)? ReadCurrent()
+    public (string Name, byte[] Bytes)? ReadCurrent()
     {
         lock (_lock)
         {
