@@ -54,6 +54,9 @@ public class Program
             .AddInteractiveServerComponents();
 
         var app = builder.Build();
+        // The event log subscribes to the connection when it is created, so it starts with the app:
+        // events the master hands over before the Events page first opens are kept.
+        app.Services.GetRequiredService<MasterEventLog>();
 
         // Configure the HTTP request pipeline.
         if (!app.Environment.IsDevelopment())

@@ -58,6 +58,8 @@ sealed class Device
     public bool RestartRequested { get; set; }
     /// <summary>Back-to-box: the device stays off the line until its power is switched.</summary>
     public bool OffLine { get; set; }
+    /// <summary>--break range: the device takes values its IODD forbids.</summary>
+    public bool AcceptsAnyValue { get; init; }
 
     public byte[] Read(ushort index, byte subindex)
     {
@@ -175,7 +177,7 @@ sealed class Device
     };
 
     /// <summary>Refuses data of the wrong length or with a value the IODD does not permit.</summary>
-    private static void Check(IoddDatatype type, byte[] data)
+    private void Check(IoddDatatype type, byte[] data)
     {
         var length = IoddValueCodec.ByteLength(type);
         if (data.Length > length) throw new Refusal(SmiErrorCode.ValLenOvRun);
@@ -194,9 +196,9 @@ sealed class Device
         }
     }
 
-    private static void CheckValue(IoddValue value, IoddDatatype type)
+    private void CheckValue(IoddValue value, IoddDatatype type)
     {
-        if (IoddValueParser.Validate(value, type) is null) return;
+        if (AcceptsAnyValue || IoddValueParser.Validate(value, type) is null) return;
         var ranges = (type as IoddSimpleDatatype)?.ValueRanges ?? [];
         if (ranges.Count > 0 && double.TryParse(value.ToText(), CultureInfo.InvariantCulture, out var number))
         {

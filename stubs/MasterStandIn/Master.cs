@@ -21,7 +21,8 @@ sealed class Port(byte number, Device? device)
     /// <summary>The DS object the master holds (001's DsDataObject layout), empty when it holds none.</summary>
     public byte[] DataStorage { get; set; } = [];
     public byte OutputEnable { get; set; }
-    public byte[] PdOut { get; set; } = [];
+    /// <summary>The outputs the master holds for the device, zeros until written.</summary>
+    public byte[] PdOut { get; set; } = new byte[device?.PdOutLength ?? 0];
     public byte IqOut { get; set; }
 }
 
@@ -46,7 +47,7 @@ sealed class Master
     // Event qualifiers (mode, type, source master, instance application).
     private const byte PortNotification = 0x40 | 0x10 | 0x08 | 0x04, PortErrorAppears = 0xC0 | 0x30 | 0x08 | 0x04;
     private const ushort IncorrectVendorId = 0x1802, IncorrectDeviceId = 0x1803, BackupIdentityFault = 0x180A,
-        DownloadFault = 0x180D, UploadCompleted = 0xFF27;
+        DownloadFault = 0x180D, UploadCompleted = 0xFF27, DevicePluggedIn = 0xFF21, CommunicationLost = 0xFF22;
 
     private readonly Port[] _ports;
     private readonly TimeSpan _startup;
@@ -59,6 +60,8 @@ sealed class Master
     }
 
     public int PortCount => _ports.Length;
+    /// <summary>--break restore: under "Restore" an upload request is backed up instead of answered by a restore.</summary>
+    public bool BacksUpUnderRestore { get; init; }
     public bool EventsPending => _events.Count > 0;
 
     public Port Port(byte number) => number >= 1 && number <= _ports.Length
@@ -133,6 +136,7 @@ sealed class Master
     /// <summary>PortPowerOffOn: 0 off for a time, 1 off, 2 on.</summary>
     public void SetPower(Port port, byte mode, ushort offTimeMs, DateTime now)
     {
+        if (mode is 0 or 1 && port.Powered && port.Device is not null) Raise(port, PortNotification, CommunicationLost);
         switch (mode)
         {
             case 0:
@@ -206,6 +210,7 @@ sealed class Master
         port.Powered = true;
         port.PowerOnAt = DateTime.MaxValue;
         if (port.Device is { } device) device.OffLine = false;
+        if (port.Device is not null) Raise(port, PortNotification, DevicePluggedIn);
         Restart(port, now);
     }
 
@@ -251,7 +256,7 @@ sealed class Master
     /// <summary>The device asks for a backup: taken under "Backup + Restore", answered by a restore under "Restore".</summary>
     private void UploadRequest(Port port, Device device)
     {
-        if (port.Config.ValidationBackup == ValidationBackup.CompatibleDeviceBackup || port.DataStorage.Length == 0)
+        if (port.Config.ValidationBackup == ValidationBackup.CompatibleDeviceBackup || port.DataStorage.Length == 0 || BacksUpUnderRestore)
             Upload(port, device);
         else
             Download(port, device);

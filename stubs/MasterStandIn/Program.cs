@@ -13,7 +13,7 @@ namespace MasterStandIn;
 static class Program
 {
     private const string Usage = "usage: MasterStandIn --protocol g06|legacy [--key HEX (32 bytes, g06)] "
-        + "[--iodd PATH] [--ports N (g06: 4, legacy: 1)] [--period SECONDS] [--startup-ms MS]";
+        + "[--iodd PATH] [--ports N (g06: 4, legacy: 1)] [--period SECONDS] [--startup-ms MS] [--break range|restore]";
 
     public static int Main(string[] args)
     {
@@ -29,9 +29,11 @@ static class Program
 
         var device = new Device(
             options.GetValueOrDefault("--iodd") ?? Path.Combine(AppContext.BaseDirectory, "Fictronic-FXDS300-20250115-IODD1.1.xml"),
-            TimeSpan.FromSeconds(double.Parse(options.GetValueOrDefault("--period") ?? "30", CultureInfo.InvariantCulture)));
+            TimeSpan.FromSeconds(double.Parse(options.GetValueOrDefault("--period") ?? "30", CultureInfo.InvariantCulture)))
+            { AcceptsAnyValue = options.GetValueOrDefault("--break") == "range" };
         var master = new Master(device, int.Parse(options.GetValueOrDefault("--ports") ?? (protocol == "g06" ? "4" : "1")),
-            TimeSpan.FromMilliseconds(int.Parse(options.GetValueOrDefault("--startup-ms") ?? "1000")));
+            TimeSpan.FromMilliseconds(int.Parse(options.GetValueOrDefault("--startup-ms") ?? "1000")))
+            { BacksUpUnderRestore = options.GetValueOrDefault("--break") == "restore" };
         var stream = new ByteStream(Console.OpenStandardInput(), Console.OpenStandardOutput());
         Log($"master stand-in ready: {protocol}, {master.PortCount} ports, '{device.Name}' on port 1");
         try

@@ -6,7 +6,7 @@ namespace iqToolPro.Services;
 
 /// <summary>Serialises recorded traces to a wide CSV the recorder can open.</summary>
 /// <remarks>
-/// <para>One column per signal, one row per sample instant. Cells carry raw values — units ride along
+/// <para>One column per signal, one row per sample instant. Cells carry plain numbers as shown — units ride along
 /// in the header.</para>
 /// <para>Time leads, and leads twice: the first column is the start of the recording plus the elapsed
 /// time, left empty when no start is known; the second is the elapsed time since sampling started, in

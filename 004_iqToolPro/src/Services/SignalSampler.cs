@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using galnoria.com.iqCommLib.Utils.IOLink.Smi;
 using galnoria.com.braroLia.Codec;
+using galnoria.com.braroLia.Model;
 using galnoria.com.braroLia.Resolution;
 
 namespace iqToolPro.Services;
@@ -203,7 +204,7 @@ public sealed class SignalSampler(IAsyncSmiClient smi, ResolvedDevice device, by
                 var value = decoded.GetValueOrDefault(signal.Subindex);
                 // A successful read clears the error, so the next failure is logged again.
                 trace.LastError = null;
-                trace.Append(new SignalSample(elapsed, SignalCatalog.Numeric(value),
+                trace.Append(new SignalSample(elapsed, Number(value, signal.Display),
                     value is null ? "—" : IoddValueFormatter.Format(value, signal.Datatype, signal.Display, device)), window);
             }
         }
@@ -224,13 +225,17 @@ public sealed class SignalSampler(IAsyncSmiClient smi, ResolvedDevice device, by
             {
                 var value = await _access.ReadAsync(row, ct).ConfigureAwait(false);
                 trace.LastError = null;
-                trace.Append(new SignalSample(elapsed, SignalCatalog.Numeric(value),
+                trace.Append(new SignalSample(elapsed, Number(value, row.Display),
                     IoddValueFormatter.Format(value, row.Datatype, row.Display, device)), window);
             }
             catch (OperationCanceledException) { break; }   // cancelled mid-read; whatever was read still paints
             catch (Exception exception) { Fail(new[] { trace }, exception, row.Name); }
         }
     }
+
+    /// <summary>The number as shown, scaled like the signal's bounds; null when the value is no number.</summary>
+    private static double? Number(IoddValue? value, DisplayInfo display) =>
+        value is not null && SignalCatalog.Numeric(value) is { } raw ? IoddValueFormatter.Scale(raw, display) ?? raw : null;
 
     private void Fail(SignalTrace[] traces, Exception exception, string what)
     {
