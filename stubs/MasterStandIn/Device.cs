@@ -5,6 +5,7 @@ using galnoria.com.braroLia.Codec;
 using galnoria.com.braroLia.Model;
 using galnoria.com.braroLia.Parsing;
 using galnoria.com.braroLia.Resolution;
+using galnoria.com.braroLia.Standard;
 using galnoria.com.iqCommLib.Utils.IOLink.Smi;
 
 namespace MasterStandIn;
@@ -163,8 +164,11 @@ sealed class Device
         .OrderBy(v => v.Index)
         .Select(v => new DsEntry(v.Index, 0, _values[v.Index]))];
 
+    // A device with Data Storage answers index 3 whether its IODD names it or not.
     private IoddVariable Variable(ushort index) =>
-        _iodd.Variable(index) ?? throw new Refusal(SmiErrorCode.IdxNotAvail);
+        _iodd.Variable(index)
+        ?? (index == DataStorageIndex && _iodd.Features.DataStorage ? StandardDefinitions.Default.Variable("V_DataStorageIndex") : null)
+        ?? throw new Refusal(SmiErrorCode.IdxNotAvail);
 
     /// <summary>The type and bit offset of one record item or array element.</summary>
     private static (IoddDatatype Type, int BitOffset) Member(IoddDatatype type, byte subindex) => type switch

@@ -570,6 +570,7 @@ namespace iqToolPro.Services
             (ushort VendorId, uint DeviceId, string Revision) key = (vendorId, deviceId, revision);
             // Set only on Refused; it decides whether the user gets a note.
             string? refused = null;
+            bool notConfigured = false;
 
             // The portal is skipped for a device it doesn't publish and while it is being backed off from;
             // the cache below is checked either way.
@@ -635,6 +636,10 @@ namespace iqToolPro.Services
                                         $"({result.Detail}); trying the cache.");
                         break;
 
+                    case IoddFinderOutcome.NotConfigured:
+                        notConfigured = true;
+                        break;
+
                     case IoddFinderOutcome.KeyRejected:
                         // Every download would be refused the same way, so the portal is backed off from
                         // as if it were unreachable.
@@ -659,11 +664,16 @@ namespace iqToolPro.Services
             _log.LogInfo($"Port {port}: no IODD available for vendor {vendorId} device {deviceId} " +
                          $"(IO-Link {revision}) from IODDfinder or the cache.");
 
-            // Only a refusal leaves a note; other misses show none. The time in it is local.
+            // Only a refusal or a missing key leaves a note; other misses show none. The time in it is local.
             if (refused is not null)
             {
                 SetFinderNote(port, $"IODDfinder refused the download at {DateTime.Now:HH:mm:ss} ({refused}). " +
                                      "Reconnect the device after that to try again, or load the IODD as a file.");
+            }
+            else if (notConfigured)
+            {
+                SetFinderNote(port, "IODDfinder is not configured: no API key is set (Iodd:FinderKey). " +
+                                    "Match the device from the library, or load the IODD as a file.");
             }
 
             return null;

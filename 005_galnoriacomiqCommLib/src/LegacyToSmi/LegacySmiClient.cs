@@ -230,8 +230,8 @@ public sealed class LegacySmiClient : ISmiClient
                 byte cycleTime = 0;
                 // The value is clamped, not truncated: 300 becomes 255 instead of wrapping to 44.
                 try { cycleTime = (byte)Math.Min(_comm.GetMasterCycleTime(), 255); } catch { }
-                byte odLength = 0;
-                try { odLength = (byte)Math.Min(_comm.GetODLengthOperate(), 255); } catch { }
+                byte pdInLen = 0;
+                try { pdInLen = (byte)Math.Min(ProtocolCommunicator.DecodePdOutLength(_comm.readIQCommPar(IQPar.IQParPDInLength), out _), 255); } catch { }
                 byte pdOutLen = 0;
                 try { pdOutLen = (byte)Math.Min(_comm.GetPdOutLength(out _), 255); } catch { }
                 ushort vendorId = 0; uint deviceId = 0;
@@ -244,7 +244,7 @@ public sealed class LegacySmiClient : ISmiClient
                     try { rate = LegacySmiCodec.Rate(_comm.readIQCommPar(IQPar.IQParRealConnectionBaudrate)); } catch { }
                     try { rev = LegacySmiCodec.Revision(_comm.readIQCommPar(IQPar.IQParRealRevisionID)); } catch { }
                 }
-                return LegacySmiCodec.PortStatus(mst, cycleTime, odLength, pdOutLen, vendorId, deviceId, rate, rev);
+                return LegacySmiCodec.PortStatus(mst, cycleTime, pdInLen, pdOutLen, vendorId, deviceId, rate, rev);
             }
         });
     }

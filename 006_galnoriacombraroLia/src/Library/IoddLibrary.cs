@@ -58,13 +58,18 @@ public sealed class IoddLibrary
         }
     }
 
-    /// <summary>Every device the library describes under that Vendor ID and Device ID.</summary>
+    /// <summary>
+    /// Every device the library describes under that Vendor ID and Device ID, newest revision first:
+    /// by the release date that the file name carries before -IODD1.1.xml.
+    /// </summary>
     public IReadOnlyList<IoddLibraryEntry> Find(ushort vendorId, uint deviceId) =>
-        FolderIndex().TryGetValue((vendorId, deviceId), out var atFolder) && atFolder.Count > 0
+        (FolderIndex().TryGetValue((vendorId, deviceId), out var atFolder) && atFolder.Count > 0
             ? atFolder
             : DeepIndex().TryGetValue((vendorId, deviceId), out var anywhere)
                 ? anywhere
-                : [];
+                : [])
+            .OrderByDescending(e => e.FileName[..^"-IODD1.1.xml".Length].Split('-')[^1], StringComparer.Ordinal)
+            .ToList();
 
     /// <summary>Every device in the library, in manufacturer order.</summary>
     public IEnumerable<IoddLibraryEntry> All() =>

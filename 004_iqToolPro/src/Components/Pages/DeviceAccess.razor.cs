@@ -217,7 +217,11 @@ public partial class DeviceAccess : ComponentBase
 
     private static ushort ParseHex16(string s)
     {
-        s = s.Trim().TrimStart('0', 'x', 'X');
-        return ushort.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out ushort v) ? v : (ushort)0;
+        s = s.Trim();
+        // Only zeros and x characters, such as "0x0000", is index 0; an empty or malformed index
+        // is refused like a malformed value, not read as index 0.
+        var digits = s.TrimStart('0', 'x', 'X');
+        return s.Length > 0 && ushort.TryParse(digits.Length == 0 ? "0" : digits, System.Globalization.NumberStyles.HexNumber, null, out ushort v)
+            ? v : throw new FormatException($"Invalid index: '{s}'");
     }
 }

@@ -156,6 +156,13 @@ public partial class Port : ComponentBase, IDisposable
 
         _writeError = null;
         _writeOk    = false;
+        // The cycle time field's own limits (0 = fastest); the browser does not hold a typed
+        // value to them, so the page does. A legacy master's cycle time is not written.
+        if (!Connection.IsLegacy && _editCycleMs != 0 && _editCycleMs is < 0.4 or > 130.2)
+        {
+            _writeError = $"Cycle time {_editCycleMs.ToString(System.Globalization.CultureInfo.InvariantCulture)} ms is outside 0.4…130.2 ms (0 = fastest); nothing was written.";
+            return;
+        }
         _busy       = true;
         _operation  = Op.Writing;
         StateHasChanged();
