@@ -29,6 +29,7 @@ public sealed class DataStoragePageTests(G06StandIn standIn) : IClassFixture<G06
         while ((await connection.Smi.GetPortStatusAsync(1)).PortStatusInfo != PortStatusInfo.Operate) await Task.Delay(100);
         await ClickAsync("Read from master");
         Shows("6 object(s) · 76 bytes total");
+        page.WaitForAssertion(() => Assert.Equal(6, page.FindAll("span.badge").Count(badge => badge.TextContent == "same")));
         await ClickAsync("Save to file");
         var saved = context.JSInterop.Invocations["downloadFile"].Single().Arguments;
         Assert.Equal("ds_port1.bin", saved[0]);
@@ -42,9 +43,12 @@ public sealed class DataStoragePageTests(G06StandIn standIn) : IClassFixture<G06
 
         // A new setpoint reaches the master's copy once the device is told to store it.
         await connection.Smi.DeviceWriteAsync(1, 64, 0, [0x04, 0xD2]);
+        await ClickAsync("Read from master");
+        Shows(">different<");
         await ClickAsync("ParamDownloadStore");
         Shows("ParamDownloadStore (0x05) sent to the device on port 1.");
         await ClickAsync("Read from master");
         Shows("04 D2");
+        page.WaitForAssertion(() => Assert.DoesNotContain(">different<", page.Markup));
     }
 }

@@ -39,6 +39,8 @@ namespace iqToolPro.Components.Pages
         private DsDataObject? _ds = null;
         private byte[]? _rawBytes = null;
         private DataSource? _source = null;
+        // The entries against the device's current values; null while not compared.
+        private IReadOnlyList<DataStorageLine>? _lines = null;
 
         // Section 11.2.9 ParamDownloadStore: tells the addressed Device to write its currently-held
         // parameter set to its nonvolatile storage via SystemCommand = 0x05.
@@ -292,13 +294,13 @@ namespace iqToolPro.Components.Pages
                 builder.AddMarkupContent(119, "<div class=\"px-3 pt-3 pb-2\"><h5 class=\"mb-0\">DS Objects <small class=\"text-muted fw-normal fs-6\">Table G.1</small></h5></div>\n            ");
                 builder.OpenElement(120, "table");
                 builder.AddAttribute(121, "class", "table table-sm table-hover mb-0");
-                builder.AddMarkupContent(122, "<thead class=\"table-light\"><tr><th style=\"width:50px\">#</th>\n                        <th style=\"width:100px\">Index</th>\n                        <th style=\"width:90px\">Subindex</th>\n                        <th style=\"width:75px\">Length</th>\n                        <th>Data (hex)</th></tr></thead>\n                ");
+                builder.AddMarkupContent(122, "<thead class=\"table-light\"><tr><th style=\"width:50px\">#</th>\n                        <th style=\"width:100px\">Index</th>\n                        <th style=\"width:90px\">Subindex</th>\n                        <th style=\"width:75px\">Length</th>\n                        <th>Data (hex)</th>\n                        <th style=\"width:90px\">Device</th></tr></thead>\n                ");
                 builder.OpenElement(123, "tbody");
                 // An empty entry list still renders the table, with a single placeholder row
                 // spanning all five columns.
                 if (_ds.Entries.Length == 0)
                 {
-                    builder.AddMarkupContent(124, "<tr><td colspan=\"5\" class=\"text-muted text-center py-3\">No entries</td></tr>");
+                    builder.AddMarkupContent(124, "<tr><td colspan=\"6\" class=\"text-muted text-center py-3\">No entries</td></tr>");
                 }
                 // Row numbers start at 1 and count only the entries shown.
                 int i = 0;
@@ -332,6 +334,26 @@ namespace iqToolPro.Components.Pages
                     builder.AddAttribute(142, "class", "font-monospace small");
                     builder.AddContent(143, HexDump(e.Data));
                     builder.CloseElement();
+                    MatchCell(builder, _lines?.FirstOrDefault(l => l.Address == new DataStorageAddress(e.Index, e.Subindex))?.Match);
+                    builder.CloseElement();
+                }
+                // What the device lists and this object lacks, with the device's value.
+                foreach (var line in _lines?.Where(l => l.Match == DataStorageMatch.Missing) ?? [])
+                {
+                    builder.OpenElement(200, "tr");
+                    builder.AddMarkupContent(201, "<td></td>");
+                    builder.OpenElement(202, "td");
+                    builder.AddContent(203, line.Address.Index);
+                    builder.CloseElement();
+                    builder.OpenElement(204, "td");
+                    builder.AddContent(205, line.Address.Subindex);
+                    builder.CloseElement();
+                    builder.AddMarkupContent(206, "<td></td>");
+                    builder.OpenElement(207, "td");
+                    builder.AddAttribute(208, "class", "font-monospace small text-muted");
+                    builder.AddContent(209, "device: " + HexDump(line.Expected!));
+                    builder.CloseElement();
+                    MatchCell(builder, line.Match);
                     builder.CloseElement();
                 }
                 builder.CloseElement(); // tbody
@@ -369,6 +391,7 @@ namespace iqToolPro.Components.Pages
                 // and object tables do not.
                 _ds = DsDataObject.Parse(_rawBytes);
                 _source = DataSource.Master;
+                await CompareWithDeviceAsync();
             }
             catch (Exception ex)
             {
@@ -414,6 +437,7 @@ namespace iqToolPro.Components.Pages
                 // As in the read path, a parse failure leaves _rawBytes filled and _ds null.
                 _ds = DsDataObject.Parse(_rawBytes);
                 _source = DataSource.File;
+                await CompareWithDeviceAsync();
             }
             catch (Exception ex)
             {
@@ -498,6 +522,53 @@ namespace iqToolPro.Components.Pages
         }
 
         // ---- Helpers ---------------------------------------------------------------------------------
+
+        private static void MatchCell(RenderTreeBuilder builder, DataStorageMatch? match)
+        {
+            builder.OpenElement(210, "td");
+            if (match is { } m)
+            {
+                builder.OpenElement(211, "span");
+                builder.AddAttribute(212, "class", "badge " + m switch
+                {
+                    DataStorageMatch.Same => "text-bg-success",
+                    DataStorageMatch.Different => "text-bg-danger",
+                    DataStorageMatch.Missing => "text-bg-warning",
+                    _ => "text-bg-secondary",
+                });
+                builder.AddContent(213, m switch
+                {
+                    DataStorageMatch.NotRead => "not read",
+                    _ => m.ToString().ToLowerInvariant(),
+                });
+                builder.CloseElement();
+            }
+            builder.CloseElement();
+        }
+
+        // The device's Index_List (index 3, subindex 5) and each address it lists, read now and
+        // compared with the entries as the Data Storage validation compares them: a refused read
+        // is "not read", an entry the device does not list is "unlisted".
+        private async Task CompareWithDeviceAsync()
+        {
+            _lines = null;
+            if (Connection.Smi is null || _ds is null) return;
+            try
+            {
+                var listed = DataStorageComparison.ParseIndexList((await Connection.Smi.DeviceReadAsync(_portNumber, 3, 5)).Data);
+                var device = new Dictionary<DataStorageAddress, byte[]>();
+                foreach (var address in listed.Distinct())
+                {
+                    try { device[address] = (await Connection.Smi.DeviceReadAsync(_portNumber, address.Index, address.Subindex)).Data; }
+                    catch (SmiException) { }
+                }
+                _lines = DataStorageComparison.Compare(listed, device, DataStorageComparison.Octets(_ds));
+            }
+            catch (Exception ex)
+            {
+                Log.LogException($"Port {_portNumber} Data Storage comparison with the device failed", ex);
+            }
+        }
 
         private static string HexDump(byte[] data) =>
             data.Length == 0 ? "(empty)" : string.Join(" ", data.Select(b => b.ToString("X2")));
