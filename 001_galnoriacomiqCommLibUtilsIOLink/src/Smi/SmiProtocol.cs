@@ -82,13 +82,12 @@ public enum PortStatusInfo : byte
     DoCq = 6,
 }
 /// <summary>
-/// The values 0 and 1 are not distinct bits, so the PDOutInvalid flag can never be seen set when
-/// tested as a flag.
+/// Each value is a distinct bit, so both flags can be tested independently.
 /// </summary>
 [System.Flags]
 public enum PortQualityInfo : byte
 {
-    PDOutInvalid = 0,
+    PDOutInvalid = 2,
     PDInInvalid = 1,
 }
 public enum RevisionId : byte
