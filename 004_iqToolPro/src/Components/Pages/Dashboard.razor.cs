@@ -235,7 +235,7 @@ public class Dashboard : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// After a write, the same row is read back so the page shows what the device actually holds.
+    /// After a write, a readable row is read back so the page shows what the device actually holds.
     /// This happens even when the write failed.
     /// </summary>
     private async Task WriteAsync(ParameterRow row, IoddValue value)
@@ -243,6 +243,7 @@ public class Dashboard : ComponentBase, IDisposable
         var access = Access;
         if (access is null)
             return;
+        string? writeError = null;
         await BusyAsync(async () =>
         {
             _errors.Remove(row.Key);
@@ -252,13 +253,17 @@ public class Dashboard : ComponentBase, IDisposable
             }
             catch (Exception ex)
             {
+                writeError = ex.Message;
                 _errors[row.Key] = ex.Message;
                 Log.LogException($"Port {_portNumber} dashboard write {row.VariableId}.{row.Subindex} failed", ex);
             }
         });
         // The read-back runs after BusyAsync has finished because ReadRowsAsync starts its own
         // BusyAsync. Nesting them would clear _busy when the inner one finished.
-        await ReadAsync(row);
+        if (row.IsReadable)
+            await ReadAsync(row);
+        if (writeError is not null)
+            _errors[row.Key] = writeError;
     }
 
     /* One start: press the button, say when. Nothing reads off the device - a start is
@@ -588,7 +593,7 @@ public class Dashboard : ComponentBase, IDisposable
             builder.AddAttribute(15, "style", "width:80px");
             builder.AddAttribute(16, "min", "1");
             builder.AddAttribute(17, "max", MaxPorts);
-            builder.AddAttribute(18, "disabled", _editing);
+            builder.AddAttribute(18, "disabled", _editing || _busy);
             builder.AddAttribute(19, "value", BindConverter.FormatValue(_portNumber, CultureInfo.InvariantCulture));
             // The binder parses into byte. A value that cannot be parsed as a byte is not taken
             // up. The min and max attributes only limit the browser's own input control.
