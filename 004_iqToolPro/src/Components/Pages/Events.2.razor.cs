@@ -27,7 +27,7 @@ public class Events : ComponentBase, IDisposable
     private bool   _tickRunning;     // guard against overlapping poll callbacks
 
     // One captured event occurrence — entries themselves don't carry a timestamp.
-    private sealed record CapturedEvent(DateTime Timestamp, EventEntry Event);
+    private sealed record CapturedEvent(DateTime Timestamp, EventEntry Event, byte Port);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -148,7 +148,7 @@ public class Events : ComponentBase, IDisposable
             builder.AddMarkupContent(58, "\n                    ");
 
             builder.OpenElement(59, "td");
-            builder.AddContent(60, EventText(c.Event.EventCode));
+            builder.AddContent(60, EventText(c.Event.EventCode, c.Port));
             builder.CloseElement();
             builder.AddMarkupContent(61, "\n                    ");
 
@@ -177,11 +177,13 @@ public class Events : ComponentBase, IDisposable
 
     // Resolves a diagnostic code to its IODD <Event> (name + description), for the port being
     // inspected.
-    private MarkupString EventText(ushort code)
+    private MarkupString EventText(ushort code) => EventText(code, _portNumber);
+
+    private MarkupString EventText(ushort code, byte port)
     {
-        // Descriptions are looked up for the port currently in the input, so all rows resolve
-        // against the IODD loaded for that port.
-        LoadedIodd? device = Iodd.For(_portNumber);
+        // Descriptions are looked up for the given port, so each row resolves against the IODD
+        // loaded for the port it was captured on.
+        LoadedIodd? device = Iodd.For(port);
         if (device is null)
             return new MarkupString("<span class=\"text-muted small\">load an IODD to resolve</span>");
         galnoria.com.braroLia.Model.IoddEvent? e = device.Device.Event(code);
@@ -246,8 +248,11 @@ public class Events : ComponentBase, IDisposable
                 // All entries from one response share a single timestamp, because the entries
                 // carry none of their own.
                 var now = DateTime.Now;
-                foreach (EventEntry ev in response.Events)
-                    _events.Add(new CapturedEvent(now, ev));
+                await InvokeAsync(() =>
+                {
+                    foreach (EventEntry ev in response.Events)
+                        _events.Add(new CapturedEvent(now, ev, atTick));
+                });
                 _error = null;
             }
             catch (Exception ex)
