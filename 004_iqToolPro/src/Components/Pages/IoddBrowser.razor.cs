@@ -98,8 +98,11 @@ namespace iqToolPro.Components.Pages
             await RebuildIfLoadedAsync();
         }
 
+        private bool _disposed;
+
         public void Dispose()
         {
+            _disposed = true;
             Iodd.Changed -= OnIoddChanged;
             CancelSweep();
         }
@@ -178,6 +181,7 @@ namespace iqToolPro.Components.Pages
             // Conditional entries are evaluated on entering the menu; the sweep
             // below then reads what it shows.
             _entries = await ApplyConditionsAsync(all);
+            if (_disposed) return;
 
             StartSweep();
         }
@@ -272,6 +276,7 @@ namespace iqToolPro.Components.Pages
                 // The time for one full pass over the dynamic rows, shown as "cycle n.n s". It
                 // stays null until the first pass completes.
                 _cycle = Stopwatch.GetElapsedTime(started);
+                await Task.Yield();
             }
         }
 
