@@ -281,8 +281,8 @@ public partial class ProcessData : ComponentBase, IDisposable
     {
         if (Connection.Smi is not { } smi || _polling || _busy) return;
         _polling = true;
-        // The port is captured before the await. A port change mid-poll still lets this poll's
-        // results land, but OnPortChanged clears state first, so the next poll overwrites them.
+        // The port is captured before the await. A port change mid-poll discards this poll's
+        // results, so the next poll for the new port reseeds the cleared state.
         byte port = _portNumber;
 
         _ = Task.Run(async () =>
@@ -312,6 +312,7 @@ public partial class ProcessData : ComponentBase, IDisposable
                 // context; the awaits above run on the thread pool.
                 await InvokeAsync(() =>
                 {
+                    if (port != _portNumber) { _polling = false; return; }
                     _status = status;
                     _statusError = null;
                     // _polling must be reset on both the success and error paths, or every later
