@@ -39,6 +39,7 @@ public partial class Visualization : ComponentBase, IDisposable
     private System.Threading.Timer? _renderTimer;
     private ElementReference _parameterInput;
     private ResolvedDevice? _boundDevice;
+    private byte _boundPort;
     private int _tileCounter;
     private bool _listOpen;
     private string? _addError;
@@ -102,9 +103,10 @@ public partial class Visualization : ComponentBase, IDisposable
     private void Rebuild()
     {
         var device = Loaded?.Device;
-        // Same device object means nothing to rebuild, so port changes and external events that
+        // Same device object on the same port means nothing to rebuild, so external events that
         // leave the bound IODD unchanged keep the tiles, edits and running sampler.
-        if (device == _boundDevice)
+        if (device == _boundDevice && _portNumber == _boundPort
+            && (device is null || _sampler is not null || Connection.Smi is null))
         {
             return;
         }
@@ -114,13 +116,13 @@ public partial class Visualization : ComponentBase, IDisposable
         _sampler?.Dispose();
         _sampler = null;
         _boundDevice = device;
+        _boundPort = _portNumber;
         _tiles.Clear();
         _edits.Clear();
         _addError = null;
 
         // Without a master link there is nothing to poll, so the catalogue stays empty even when
-        // an IODD is bound; _boundDevice is already set, so a later reconnect alone does not retry
-        // until the device changes.
+        // an IODD is bound; a later reconnect retries because no sampler exists yet.
         if (device is null || Connection.Smi is not { } smi)
         {
             _catalog = Array.Empty<SignalDescriptor>();
