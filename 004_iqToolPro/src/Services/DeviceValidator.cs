@@ -1035,13 +1035,14 @@ public sealed class DeviceValidator : IValidationRunner
             // verdict stands as it is.
             if (now is not null && !SameValue(now, actual, row.Datatype))
             {
-                steps.Add(new ValidationStep("after", shown + " — stored despite the refusal"));
+                steps.Add(new ValidationStep("stored", shown + " — stored despite the refusal"));
                 result = result with
                 {
                     Outcome = ValidationOutcome.Warning,
                     Message = result.Message + " The write was refused but the value changed to " + shown + " anyway.",
                     Steps = steps.ToArray(),
                 };
+                return await RestoreThenAsync(row, actual, probe.Value!, result, steps);
             }
             else
             {
