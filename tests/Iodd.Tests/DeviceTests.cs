@@ -1,4 +1,5 @@
 using galnoria.com.braroLia.Codec;
+using galnoria.com.braroLia.Model;
 using galnoria.com.iqCommLib.Utils.IOLink.Smi;
 using Integration.Tests;
 using iqToolPro.Services;
@@ -73,6 +74,11 @@ public class DeviceTests(G06StandIn standIn) : IClassFixture<G06StandIn>
         var byTheDevice = await Assert.ThrowsAsync<SmiException>(() => access.WriteUncheckedAsync(setpoint, Parse("400.0")));
         Assert.Contains("outside the permitted range", beforeTheDevice.Message);
         Assert.Equal(SmiErrorCode.ParValGtLim, byTheDevice.ErrorCode);
+
+        // A condition naming a field of a record is decided on that field of the whole record.
+        var hysteresis = entries.OfType<ParameterEntry>().Single(e => e.Row.Name == "Hysteresis").Row;
+        var onField = new IoddCondition("V_SwitchConfig", (await access.ReadAsync(hysteresis)).ToText(), hysteresis.Subindex);
+        Assert.True((await access.EvaluateAllAsync([onField]))[onField]);
 
         await access.PressAsync(entries.OfType<ButtonEntry>().Single().Button);
         Assert.Equal("50.0 mm", await ReadAsync());

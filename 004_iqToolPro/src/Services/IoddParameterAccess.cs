@@ -184,12 +184,12 @@ public sealed class IoddParameterAccess(IAsyncSmiClient smi, ResolvedDevice devi
             return null;
 
         IoddValue? value;
-        // A condition with no subindex shares its cache entry with one naming subindex 0, and both
-        // read subindex 0.
-        var key = (condition.VariableId, condition.Subindex.GetValueOrDefault());
+        // Every condition on a variable shares one cache entry, and all read subindex 0, the whole
+        // variable, so a field is looked out of the decoded record below.
+        var key = (condition.VariableId, (byte)0);
         if (!reads.TryGetValue(key, out value))
         {
-            try { value = IoddValueCodec.Decode(await ReadRawAsync(variable.Index, condition.Subindex.GetValueOrDefault(), ct), variable.Datatype); }
+            try { value = IoddValueCodec.Decode(await ReadRawAsync(variable.Index, 0, ct), variable.Datatype); }
             catch (Exception) { value = null; }
             reads[key] = value;
         }
