@@ -25,7 +25,7 @@ public sealed class IoddService : IDisposable
     private readonly AppLogService _log;
     private string? _language;
     /// <summary>
-    /// Every IODD bound to a port, keyed by port number. Written and read without the gate, unlike
+    /// Every IODD bound to a port, keyed by port number. Written and read under the gate, like
     /// the sets and maps below, which are only touched under _gate.
     /// </summary>
     private readonly Dictionary<byte, LoadedIodd> _byPort = new();
@@ -125,8 +125,9 @@ public sealed class IoddService : IDisposable
             _language = value;
             // Running devices take the new language as well as those loaded later, which Bind sets
             // from this property.
-            foreach (var loaded in _byPort.Values)
-                loaded.Device.Language = value;
+            lock (_gate)
+                foreach (var loaded in _byPort.Values)
+                    loaded.Device.Language = value;
             Changed?.Invoke();
         }
     }
@@ -136,8 +137,11 @@ public sealed class IoddService : IDisposable
     /// </summary>
     public LoadedIodd? For(byte port)
     {
-        _byPort.TryGetValue(port, out var loaded);
-        return loaded;
+        lock (_gate)
+        {
+            _byPort.TryGetValue(port, out var loaded);
+            return loaded;
+        }
     }
 
     /// <summary>
@@ -288,7 +292,10 @@ public sealed class IoddService : IDisposable
 
     public void Clear(byte port)
     {
-        if (_byPort.Remove(port))
+        bool removed;
+        lock (_gate)
+            removed = _byPort.Remove(port);
+        if (removed)
             Changed?.Invoke();
     }
 
@@ -325,10 +332,11 @@ public sealed class IoddService : IDisposable
     {
         // Fresh language for the just-loaded device, so its description texts match the current switcher.
         loaded.Device.Language = Language;
-        _byPort[port] = loaded;
-
         lock (_gate)
+        {
+            _byPort[port] = loaded;
             _finderNotes.Remove(port);
+        }
         Changed?.Invoke();
     }
 
@@ -448,6 +456,10 @@ public sealed class IoddService : IDisposable
 
         try
         {
+            // A manual load may have started since the first check; it then owns the port's IODD.
+            if (AutoBindPaused(port))
+                return null;
+
             // The old device's IODD is dropped before a possibly slow download, so a swapped
             // device is never shown with its predecessor's parameters.
             Clear(port);
@@ -557,6 +569,10 @@ public sealed class IoddService : IDisposable
                                                      ushort vendorId, uint deviceId, IoddSource source,
                                                      CancellationToken ct)
     {
+        // A manual load that began during the download keeps the port.
+        if (AutoBindPaused(port))
+            return null;
+
         try
         {
             using var stream = new MemoryStream(archive, writable: false);
