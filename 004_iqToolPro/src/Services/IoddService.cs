@@ -112,9 +112,12 @@ namespace iqToolPro.Services
                 _language = value;
                 // Pushes the new language into every bound device so texts switch without
                 // reloading. Changed is raised even when the value didn't change.
-                foreach (LoadedIodd loaded in _byPort.Values)
+                using (_gate.EnterScope())
                 {
-                    loaded.Device.Language = value;
+                    foreach (LoadedIodd loaded in _byPort.Values)
+                    {
+                        loaded.Device.Language = value;
+                    }
                 }
 
                 Changed?.Invoke();
@@ -124,7 +127,13 @@ namespace iqToolPro.Services
         public event Action? Changed;
 
         // null when nothing is bound to the port; the device rows then show only raw values.
-        public LoadedIodd? For(byte port) => _byPort.GetValueOrDefault(port);
+        public LoadedIodd? For(byte port)
+        {
+            using (_gate.EnterScope())
+            {
+                return _byPort.GetValueOrDefault(port);
+            }
+        }
 
         /// <summary>
         /// Why no IODD is loaded on the port <i>right now</i>, or null.
@@ -290,7 +299,13 @@ namespace iqToolPro.Services
         public void Clear(byte port)
         {
             // Changed is raised only when a binding was actually removed.
-            if (_byPort.Remove(port))
+            bool removed;
+            using (_gate.EnterScope())
+            {
+                removed = _byPort.Remove(port);
+            }
+
+            if (removed)
             {
                 Changed?.Invoke();
             }
@@ -370,9 +385,9 @@ namespace iqToolPro.Services
         {
             // The new IODD takes the current display language before any screen sees it.
             loaded.Device.Language = Language;
-            _byPort[port] = loaded;
             using (_gate.EnterScope())
             {
+                _byPort[port] = loaded;
                 // A bound IODD makes any note about why nothing is loaded obsolete.
                 _finderNotes.Remove(port);
             }
@@ -537,6 +552,11 @@ namespace iqToolPro.Services
 
             try
             {
+                if (AutoBindPaused(port))
+                {
+                    return null;
+                }
+
                 // The previous device's IODD goes before the lookup, so it is never shown against
                 // the new device.
                 Clear(port);
@@ -682,6 +702,11 @@ namespace iqToolPro.Services
         private async Task<LoadedIodd?> BindArchiveAsync(byte port, byte[] archive, string fileName,
             ushort vendorId, uint deviceId, IoddSource source, CancellationToken ct)
         {
+            if (AutoBindPaused(port))
+            {
+                return null;
+            }
+
             try
             {
                 using MemoryStream stream = new(archive, writable: false);
