@@ -128,8 +128,8 @@ public sealed class SignalSampler(IAsyncSmiClient smi, ResolvedDevice device, by
 
     public void Start()
     {
-        // A loop still running keeps its clock and counters; calling Start again changes nothing.
-        if (IsRunning) return;
+        // A loop still running and not stopped keeps its clock and counters; calling Start again changes nothing.
+        if (IsRunning && _cancellation is { IsCancellationRequested: false }) return;
         _cancellation?.Dispose();
         _cancellation = new CancellationTokenSource();
         // Counters and the clock reset together so elapsed times and the cycle average describe
