@@ -137,6 +137,14 @@ namespace galnoria.com.IQCommLib.BLOB
 
                 } while (blobByteList.Any() == true);
 
+                if (isCached)
+                {
+                    // The budget is three times the per-segment frame time, with the cycle time
+                    // scaled by 0.1. For example, 4 loops and a cycle time of 20 give 24 ms.
+                    var expectedTimeMs = (int)(3 * loops * (double)(cycleTime * 0.1));
+                    Wait4CacheIsduTransmitted(expectedTimeMs);
+                }
+
             } 
             finally
             {
@@ -144,10 +152,6 @@ namespace galnoria.com.IQCommLib.BLOB
                 // off before leaving.
                 if (isCached)
                 {
-                    // The budget is three times the per-segment frame time, with the cycle time
-                    // scaled by 0.1. For example, 4 loops and a cycle time of 20 give 24 ms.
-                    var expectedTimeMs = (int)(3 * loops * (double)(cycleTime * 0.1));
-                    Wait4CacheIsduTransmitted(expectedTimeMs);
                     _protocolCommunicator.writeIQCommPar(IQPar.IQParSetIsduCashedMode, new List<byte>() { 0x00, 0x00 });
                     _protocolCommunicator.WaitODRsp(); // Wait for response finnaly
                 }
