@@ -127,6 +127,7 @@ namespace galnoria.com.IQCommLib.BLOB
             // segment.
             double cyclesPerSegment = (double)maxIsduSize / (double)odLengthOperate;      
 
+            bool transferred = false;
             try
             {
                 if (isCached)
@@ -157,6 +158,7 @@ namespace galnoria.com.IQCommLib.BLOB
                     ReportProgress(dataList.Count - dataCopy.Count, dataList.Count);
                 }
                 while (dataCopy.Any<byte>());
+                transferred = true;
             }
             finally
             {
@@ -167,9 +169,18 @@ namespace galnoria.com.IQCommLib.BLOB
                     int max4transfer = (int)(3d * cyclesPerSegment * ((double)masterCycleTime * 0.1));
                     // Must run before cached mode is disabled, because the wait throws once the
                     // module reports the mode as not enabled.
-                    Wait4CacheIsduTransmitted(max4transfer);
-                    _protocolCommunicator.writeIQCommPar(IQPar.IQParSetIsduCashedMode, new List<byte> { 0, 0 });  // Disable
-                    _protocolCommunicator.WaitODRsp();
+                    try
+                    {
+                        Wait4CacheIsduTransmitted(max4transfer);
+                    }
+                    catch (Exception) when (!transferred)
+                    {
+                    }
+                    finally
+                    {
+                        _protocolCommunicator.writeIQCommPar(IQPar.IQParSetIsduCashedMode, new List<byte> { 0, 0 });  // Disable
+                        _protocolCommunicator.WaitODRsp();
+                    }
                 }
 
                 LogMessage("");
@@ -563,7 +574,7 @@ namespace galnoria.com.IQCommLib.BLOB
 
         private void ReportProgress(int processed, int complete)
         {
-            uint percent = (uint)(100 * processed / complete);
+            uint percent = complete == 0 ? 100u : (uint)(100 * processed / complete);
             PercentageEvent?.Invoke(percent);
         }
 
