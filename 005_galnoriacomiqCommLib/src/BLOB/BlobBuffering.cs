@@ -24,8 +24,9 @@ namespace galnoria.com.iqCommLib.BLOB
         {
             var bytes2transmit = ReadOpen(channelId, out var initialCrcValue);
             _logger?.LogInformation($"Start receiving blob id: {channelId}, data size: {bytes2transmit}");
-            // The probe read uses sequence 0, so the first buffered segment is expected with 1.
-            byte seqNum = default;
+            // The probe read uses sequence 0, so the first buffered segment is expected with 1;
+            // without a probe it is expected with 0, so the count starts at 15 and wraps.
+            byte seqNum = segmentsQuantity is null ? default : (byte)15;
             var loadedBlob = new List<byte>();
             if (segmentsQuantity is null)
             {
