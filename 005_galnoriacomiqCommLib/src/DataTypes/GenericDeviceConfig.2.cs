@@ -538,13 +538,12 @@ namespace galnoria.com.iqCommLib.DataTypes
 
         ODSizeCode = 0;
 
-        if (PDInLength == 0 && PDOutLength == 0)
         {
-          if (ODSizeOperate == 2)
+          if (ODSizeOperate == 2 && PDInLength == 0 && PDOutLength == 0)
           {
             ODSizeCode = 1;
           }
-          else if (ODSizeOperate == 1)
+          else if (ODSizeOperate == 1 || ODSizeOperate == 2)
           {
             if ((PDInLength != 0 && IsPDInLengthBytes) || (PDOutLength != 0 && IsPDOutLengthBytes))
             {
@@ -577,8 +576,8 @@ namespace galnoria.com.iqCommLib.DataTypes
             break;
           case 2:
             // PDInLengthBytes and PDOutLengthBytes are never 0 in bit mode (0 bits still yields
-            // 1), so 0b001 comes only from two zero byte-mode lengths.
-            ODSizeCode = PDInLengthBytes == 0 && PDOutLengthBytes == 0 ? (byte)0b001 : (byte)0b101;
+            // 1), so the raw lengths decide whether both process data lengths are zero.
+            ODSizeCode = PDInLength == 0 && PDOutLength == 0 ? (byte)0b001 : (byte)0b101;
             break;
           case 8:
             ODSizeCode = 0b110;
@@ -596,6 +595,7 @@ namespace galnoria.com.iqCommLib.DataTypes
       MseqCapability |= (byte)((ODSizeCode << 1) & 0b00001110);
 
       //calculate min cycle time
+      MinCycleTimeBase = MinCycleTimeBase;
       if (MinCycleTimeBase == IOLCycTimeBase.ms01 && MinCycleTimeMult < 4)
       {
         throw new Exception("Min cycle time can not be less than 0,4 ms");
