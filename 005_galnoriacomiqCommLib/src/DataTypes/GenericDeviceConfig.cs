@@ -205,8 +205,8 @@ namespace galnoria.com.iqCommLib.DataTypes
         public byte PDInLengthBytes
         {
             // In bit units, up to 8 bits occupy one byte and 9 to 16 bits occupy two. For example,
-            // 12 bits gives 2. Zero bits also counts as one byte.
-            get { if (!IsPDInLengthBytes) { if (PDInLength <= 8) { return 1; } return 2; } else { return PDInLength; } }
+            // 12 bits gives 2. Zero bits counts as zero bytes.
+            get { if (!IsPDInLengthBytes) { if (PDInLength == 0) { return 0; } if (PDInLength <= 8) { return 1; } return 2; } else { return PDInLength; } }
         }
         /// <summary>
         /// To switch between PD input size bytes or bits units 
@@ -232,7 +232,7 @@ namespace galnoria.com.iqCommLib.DataTypes
         /// </summary>
         public byte PDOutLengthBytes
         {
-            get { if (!IsPDOutLengthBytes) { if (PDOutLength <= 8) { return 1; } return 2; } else { return PDOutLength; } }
+            get { if (!IsPDOutLengthBytes) { if (PDOutLength == 0) { return 0; } if (PDOutLength <= 8) { return 1; } return 2; } else { return PDOutLength; } }
         }
         /// <summary>
         /// To switch between PD output size bytes or bits units 
@@ -477,19 +477,22 @@ namespace galnoria.com.iqCommLib.DataTypes
                         {
                             throw new Exception("OD size in operate can be only 1 or 2 for revision 1.0");
                         }
-                        if (((PDInLength != 0) && (IsPDInLengthBytes == true)) || ((PDOutLength != 0) && (IsPDOutLengthBytes == true)))
+                    }
+                }
+                else
+                {
+                    if (((PDInLength != 0) && (IsPDInLengthBytes == true)) || ((PDOutLength != 0) && (IsPDOutLengthBytes == true)))
+                    {
+                        if (ODSizeOperate != 2)
                         {
-                            if (ODSizeOperate != 2)
-                            {
-                                throw new Exception("OD size in operate can be only 2 for revision 1.0, if PD In or Out size more than 2 bytes (interleave mode)");
-                            }
+                            throw new Exception("OD size in operate can be only 2 for revision 1.0, if PD In or Out size more than 2 bytes (interleave mode)");
                         }
-                        else
+                    }
+                    else
+                    {
+                        if (ODSizeOperate != 1)
                         {
-                            if (ODSizeOperate != 1)
-                            {
-                                throw new Exception("OD size in operate can be only 1 for revision 1.0, if PD In and Out size less than 3 bytes");
-                            }
+                            throw new Exception("OD size in operate can be only 1 for revision 1.0, if PD In and Out size less than 3 bytes");
                         }
                     }
                 }
@@ -551,6 +554,7 @@ namespace galnoria.com.iqCommLib.DataTypes
             Baudrate = (IOLBaudrate)result[0];
             result = comm.readIQCommPar(IQCommLib.IQPar.IQParGenDevDirPage);    // Read device profile from master
             MinCycleTime = result[0];
+            MinCycleTimeBase = MinCycleTimeBase;
             MseqCapability = result[1];
             PDIn = result[3];
             PDOut = result[4];
