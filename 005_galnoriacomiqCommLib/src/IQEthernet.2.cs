@@ -76,7 +76,12 @@ namespace galnoria.com.IQCommLib
             // A single Read may return fewer bytes than asked for, so the loop keeps reading at
             // the offset reached so far.
             while (bytesRead < length)
-                bytesRead += _tcpClient.GetStream().Read(buffer, bytesRead + 1, length - bytesRead);
+            {
+                int chunk = _tcpClient.GetStream().Read(buffer, bytesRead + 1, length - bytesRead);
+                if (chunk == 0)
+                    throw new Exception("the end of the stream has been read");
+                bytesRead += chunk;
+            }
             if ((byte)((uint)buffer[1] & 63U) != IQComport.get6bitChecksum(buffer))
                 throw new IQCommException("response checksum error");
             // Status bits 0 in the top two bits mean an error reply, not a channel.
@@ -141,7 +146,12 @@ namespace galnoria.com.IQCommLib
             byte[] buffer = new byte[length];
             int bytesRead = _tcpClient.GetStream().Read(buffer, 0, length);
             while (bytesRead < length)
-                bytesRead += _tcpClient.GetStream().Read(buffer, bytesRead, length - bytesRead);
+            {
+                int chunk = _tcpClient.GetStream().Read(buffer, bytesRead, length - bytesRead);
+                if (chunk == 0)
+                    throw new Exception("the end of the stream has been read");
+                bytesRead += chunk;
+            }
             return ((IEnumerable<byte>)buffer).ToList<byte>();
         }
     }
