@@ -24,8 +24,8 @@ public class IQEthernet : ITransmitComm
         _tcpClient = new TcpClient();
         _ipAddress = ipAddress;
         _ipPort = ipPort;
-        // These timeouts apply only to this first client. Connect replaces it with a new
-        // TcpClient.
+        // These timeouts apply to this first client. Connect sets the same values on each new
+        // TcpClient it creates.
         _tcpClient.ReceiveTimeout = 1000;
         _tcpClient.SendTimeout = 1000;
         // NoDelay stops Nagle batching, so each short command frame is sent at once.
@@ -94,7 +94,10 @@ public class IQEthernet : ITransmitComm
         // length byte.
         while (totalRecvLen < recvLen)
         {
-            totalRecvLen += _tcpClient.GetStream().Read(recvBuf, totalRecvLen + 1, recvLen - totalRecvLen);
+            int readLen = _tcpClient.GetStream().Read(recvBuf, totalRecvLen + 1, recvLen - totalRecvLen);
+            if (readLen == 0)
+                throw new Exception("the end of the stream has been read");
+            totalRecvLen += readLen;
         }
 
         //Compare checksum
@@ -156,6 +159,9 @@ public class IQEthernet : ITransmitComm
         }
         // A closed TcpClient cannot reconnect, so a new one is always created.
         _tcpClient = new TcpClient();
+        _tcpClient.ReceiveTimeout = 1000;
+        _tcpClient.SendTimeout = 1000;
+        _tcpClient.NoDelay = true;
         _tcpClient.Connect(_ipAddress, _ipPort);
         
         return $"{_ipAddress}:{_ipPort}";
@@ -192,7 +198,10 @@ public class IQEthernet : ITransmitComm
         int totalRecvLen = _tcpClient.GetStream().Read(result, 0, recvLen);
         while (totalRecvLen < recvLen)
         {
-            totalRecvLen += _tcpClient.GetStream().Read(result, totalRecvLen, recvLen - totalRecvLen);
+            int readLen = _tcpClient.GetStream().Read(result, totalRecvLen, recvLen - totalRecvLen);
+            if (readLen == 0)
+                throw new Exception("the end of the stream has been read");
+            totalRecvLen += readLen;
         }
 
         return result.ToList();
