@@ -152,9 +152,10 @@ public sealed class AsyncLegacySmiClient : IAsyncSmiClient
         {
             var info = new List<byte>();
             IQMstStatus st = await _comm.GetMstStatusAsync(info).ConfigureAwait(false);
-            // Each optional value falls back to 0 on its own failure; values above 255 are clamped
-            // to 0xFF so the byte cast cannot wrap, e.g. 300 becomes 255.
-            byte masterCycleTime = 0; try { uint cyc = await _comm.GetMasterCycleTimeAsync().ConfigureAwait(false); masterCycleTime = (byte)Math.Min(cyc, 0xFF); } catch { }
+            // Each optional value falls back to 0 on its own failure; lengths above 255 are clamped
+            // to 0xFF so the byte cast cannot wrap, e.g. 300 becomes 255; the cycle time is encoded
+            // as in the readback.
+            byte masterCycleTime = 0; try { uint cyc = await _comm.GetMasterCycleTimeAsync().ConfigureAwait(false); masterCycleTime = CycleTime.FromMs(cyc); } catch { }
             byte inputLen = 0; try { uint l = await _comm.GetODLengthOperateAsync().ConfigureAwait(false); inputLen = (byte)Math.Min(l, 0xFF); } catch { }
             byte outputLen = 0; try { (uint outLen, _) = await _comm.GetPdOutLengthAsync().ConfigureAwait(false); outputLen = (byte)Math.Min(outLen, 0xFF); } catch { }
             ushort vendorId = 0; uint deviceId = 0;
