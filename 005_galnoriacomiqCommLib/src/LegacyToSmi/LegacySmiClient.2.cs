@@ -239,9 +239,8 @@ public sealed class LegacySmiClient : ISmiClient
                 IQMstStatus st = _comm.getMstStatus(info);
 
                 byte masterCycleTime = 0;
-                // Clamped to 0xFF before the cast so large values saturate instead of wrapping,
-                // e.g. 300 gives 255.
-                try { masterCycleTime = (byte)Math.Min(_comm.GetMasterCycleTime(), 0xFF); } catch { }
+                // Encoded the same way as in ReadbackPortConfiguration.
+                try { masterCycleTime = CycleTime.FromMs(_comm.GetMasterCycleTime()); } catch { }
 
                 byte inputLen = 0;
                 try { inputLen = (byte)Math.Min(_comm.GetODLengthOperate(), 0xFF); } catch { }
