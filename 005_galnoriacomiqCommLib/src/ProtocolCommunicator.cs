@@ -715,28 +715,36 @@ public class ProtocolCommunicator : iqCommLib.IProtocolCommunicator, IDisposable
         iqCommLib.IProtocolCommunicator dev = Setup(logger,
             controlSerialPort, baudrate);
 
-        if (dev is ProtocolCommunicator protocolComm)
+        try
         {
-            // Only the concrete ProtocolCommunicator is unlocked.
-            protocolComm.UnlockDevice();
-        }
+            if (dev is ProtocolCommunicator protocolComm)
+            {
+                // Only the concrete ProtocolCommunicator is unlocked.
+                protocolComm.UnlockDevice();
+            }
 
-        List<byte> stubPDIn = new List<byte>();
-        var status = dev.getMstStatus(stubPDIn);
-        // Uses the 5 s default and throws if Auto is not confirmed by Operate in time.
-        dev.setOperMode(IQMstMode.Auto);
-        status = dev.getMstStatus(stubPDIn);
-        logger?.LogInformation($"Status: state={status.state}, " +
-                               $"pdOutValid={!status.isPDOutInvalid}, " +
-                               $"pdInValid={!status.isPDInInvalid}, " +
-                               $"event={status.isEvent}, " +
-                               $"ODactive={status.isODActive}, " +
-                               $"newPdOut={status.isNewPDOutSet}, " +
-                               $"pdIn={string.Join(":", stubPDIn)}");
-        var vendorBytes = dev.ReadOD(0x0010, 0x00);
-        // The whole OD reply is decoded as UTF-8 and logged as the vendor name.
-        string vendorName = System.Text.Encoding.UTF8.GetString(vendorBytes.ToArray(), 0, vendorBytes.Count);
-        logger?.LogInformation($"Vendor Name: {vendorName}");
+            List<byte> stubPDIn = new List<byte>();
+            var status = dev.getMstStatus(stubPDIn);
+            // Uses the 5 s default and throws if Auto is not confirmed by Operate in time.
+            dev.setOperMode(IQMstMode.Auto);
+            status = dev.getMstStatus(stubPDIn);
+            logger?.LogInformation($"Status: state={status.state}, " +
+                                   $"pdOutValid={!status.isPDOutInvalid}, " +
+                                   $"pdInValid={!status.isPDInInvalid}, " +
+                                   $"event={status.isEvent}, " +
+                                   $"ODactive={status.isODActive}, " +
+                                   $"newPdOut={status.isNewPDOutSet}, " +
+                                   $"pdIn={string.Join(":", stubPDIn)}");
+            var vendorBytes = dev.ReadOD(0x0010, 0x00);
+            // The whole OD reply is decoded as UTF-8 and logged as the vendor name.
+            string vendorName = System.Text.Encoding.UTF8.GetString(vendorBytes.ToArray(), 0, vendorBytes.Count);
+            logger?.LogInformation($"Vendor Name: {vendorName}");
+        }
+        catch
+        {
+            (dev as IDisposable)?.Dispose();
+            throw;
+        }
 
         return dev;
     }
@@ -758,9 +766,17 @@ public class ProtocolCommunicator : iqCommLib.IProtocolCommunicator, IDisposable
         
         var dev = ProtocolCommunicator.Connect(comPort);
 
-        logger?.LogInformation("Check master FW version ...");
-        IQVersion fwVersion = new IQVersion(dev.ReadFirmwareVersion(), 4);
-        logger?.LogInformation($"{fwVersion}");
+        try
+        {
+            logger?.LogInformation("Check master FW version ...");
+            IQVersion fwVersion = new IQVersion(dev.ReadFirmwareVersion(), 4);
+            logger?.LogInformation($"{fwVersion}");
+        }
+        catch
+        {
+            dev.Dispose();
+            throw;
+        }
 
         return dev;
     }
