@@ -104,6 +104,8 @@ public class IoddTests
 
         Assert.Throws<IoddCodecException>(() => IoddValueParser.Parse("300", mode));
         Assert.Throws<IoddCodecException>(() => IoddValueParser.Parse("fast", mode));
+        // Shown in tenths, -0.5 would be -5 raw counts, which an unsigned value cannot hold.
+        Assert.Throws<IoddCodecException>(() => IoddValueParser.Parse("-0.5", setpoint, tenths));
         Assert.Throws<IoddCodecException>(() => IoddValueCodec.Encode(new IoddStringValue("seventeen letters"), label));
     }
 }

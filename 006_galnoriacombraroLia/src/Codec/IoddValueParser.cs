@@ -35,8 +35,11 @@ public static partial class IoddValueParser
                 // mapped back to raw counts. Only without scaling are hex, binary and plain
                 // integer forms read.
                 var unscaledUnsigned = Unscale(text, display, out var displayedUnsigned);
+                var roundedUnsigned = Math.Round(unscaledUnsigned, MidpointRounding.AwayFromZero);
+                // A displayed value that maps below zero raw counts is refused, not cast.
+                Require(!displayedUnsigned || roundedUnsigned >= 0, $"{roundedUnsigned} does not fit in {u.Bits} unsigned bits.");
                 var rawUnsigned = displayedUnsigned
-                    ? (ulong)Math.Round(unscaledUnsigned, MidpointRounding.AwayFromZero)
+                    ? (ulong)roundedUnsigned
                     : ParseUnsigned(text);
                 // The 64-bit case is skipped because 1UL << 64 would shift by zero and reject
                 // every value. For example, with 8 bits the limit is 256, so 300 is refused.
