@@ -29,6 +29,7 @@ public static class IoddFileLoader
         // go out of range.
         if (!IsDeviceFile(deviceFile)) return [];
         var directory = Path.GetDirectoryName(deviceFile);
+        if (directory == string.Empty) directory = ".";
         if (directory is null || !Directory.Exists(directory)) return [];
 
         var fileName = Path.GetFileName(deviceFile);
