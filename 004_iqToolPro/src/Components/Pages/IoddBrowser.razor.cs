@@ -395,6 +395,8 @@ namespace iqToolPro.Components.Pages
         {
             await RunAsync(Op.Matching, async () =>
             {
+                // The automatic pass holds off the port while the user loads its IODD.
+                using var pause = Iodd.PauseAutoBind(_portNumber);
                 var found = await Iodd.MatchFromPortAsync(_portNumber);
                 // A lookup that finds nothing sets the error but leaves the port as it was.
                 if (found == null)
@@ -407,6 +409,7 @@ namespace iqToolPro.Components.Pages
         {
             await RunAsync(Op.Loading, async () =>
             {
+                using var pause = Iodd.PauseAutoBind(_portNumber);
                 // Files over 32 MiB make the stream throw. RunAsync turns that into the page
                 // error.
                 await using var stream = e.File.OpenReadStream(32 * 1024 * 1024);
