@@ -29,5 +29,14 @@ public sealed class LegacyClientTests : SmiClientTests, IClassFixture<LegacyStan
         Assert.NotNull(LegacyMasterInfo.VersionText(_communicator.ReadFirmwareVersion()));
     }
 
+    [Fact]
+    public async Task PortStatusGivesTheMasterCycleTimeEncodedAsTheConfigurationDoes()
+    {
+        var config = await Smi.ReadbackPortConfigurationAsync(1);
+        await Smi.SetPortConfigurationAsync(1, config with { PortCycleTime = CycleTime.FromMs(10) });
+
+        Assert.Equal(CycleTime.FromMs(10), (await Smi.GetPortStatusAsync(1)).MasterCycleTime);
+    }
+
     public void Dispose() => _communicator.Dispose();
 }

@@ -292,14 +292,13 @@ public sealed class AsyncLegacySmiClient : IAsyncSmiClient
             // Only the status is used; whatever the call writes into the buffer is discarded.
             global::galnoria.com.IQCommLib.IQMstStatus st = await _comm.GetMstStatusAsync(buffer).ConfigureAwait(false);
 
-            // MasterCycleTime: clamped to 255.
+            // MasterCycleTime: encoded as a cycle-time byte.
             byte masterCycleTime = 0;
             try
             {
                 uint cyc = await _comm.GetMasterCycleTimeAsync().ConfigureAwait(false);
-                // Unlike the readback, which converts through CycleTime.FromMs, this clamps the
-                // raw value: 300 becomes 255.
-                masterCycleTime = (byte)Math.Min(cyc, 255u);
+                // Encoded the same way as in the readback.
+                masterCycleTime = CycleTime.FromMs(cyc / 10.0);
             }
             catch
             {

@@ -189,7 +189,7 @@ public sealed class LegacySmiClient : ISmiClient
                 IQMstStatus mst = _comm.getMstStatus(stat);
                 byte cycleTime = 0;
                 // A failed read leaves 0. The master counts in 100 µs, so /10 gives ms for
-                // CycleTime.FromMs, while GetPortStatus reports the raw value clamped to a byte.
+                // CycleTime.FromMs.
                 try { cycleTime = CycleTime.FromMs(_comm.GetMasterCycleTime() / 10.0); } catch { }
                 return LegacySmiCodec.PortConfiguration(mst, cycleTime);
             }
@@ -228,8 +228,8 @@ public sealed class LegacySmiClient : ISmiClient
                 var stat = new List<byte>();
                 IQMstStatus mst = _comm.getMstStatus(stat);
                 byte cycleTime = 0;
-                // The value is clamped, not truncated: 300 becomes 255 instead of wrapping to 44.
-                try { cycleTime = (byte)Math.Min(_comm.GetMasterCycleTime(), 255); } catch { }
+                // Encoded the same way as in ReadbackPortConfiguration.
+                try { cycleTime = CycleTime.FromMs(_comm.GetMasterCycleTime() / 10.0); } catch { }
                 byte pdInLen = 0;
                 try { pdInLen = (byte)Math.Min(ProtocolCommunicator.DecodePdOutLength(_comm.readIQCommPar(IQPar.IQParPDInLength), out _), 255); } catch { }
                 byte pdOutLen = 0;
