@@ -519,41 +519,49 @@ namespace galnoria.com.IQCommLib
             IProtocolCommunicator iqComm =
                      Setup(logger, controlSerialPort, baudrate);
 
-            // Unlock only the iqLink - it may not be set to the same State as the iqInterface.
-            // If an iqInterface is connected, an error response will be returned that we can ignore
-            (iqComm as ProtocolCommunicator)?.UnlockDevice();
-
-            // Check master status
-            List<byte> pdIn = new List<byte>();
-            // The first status read also fills pdIn. The second read overwrites it before logging.
-            IQMstStatus mstStatus = iqComm.getMstStatus(pdIn);
-
-            // Set the iQMod to data exchange/operate ...
-            iqComm.setOperMode(IQMstMode.Auto);
-
-            // Get master status again.
-            mstStatus = iqComm.getMstStatus(pdIn);
-
-            // Output status if a logger provided ...
-            if (logger != null)
+            try
             {
-                logger.LogInformation($"Status: state={mstStatus.state}, " +
-                            $"pdOutValid={!mstStatus.isPDOutInvalid}, " +
-                            $"pdInValid={!mstStatus.isPDInInvalid}, " +
-                            $"event={mstStatus.isEvent}, " +
-                            $"ODactive={mstStatus.isODActive}, " +
-                            $"newPdOut={mstStatus.isNewPDOutSet}, " +
-                            $"pdIn={String.Join(':', pdIn)}");
+                // Unlock only the iqLink - it may not be set to the same State as the iqInterface.
+                // If an iqInterface is connected, an error response will be returned that we can ignore
+                (iqComm as ProtocolCommunicator)?.UnlockDevice();
+
+                // Check master status
+                List<byte> pdIn = new List<byte>();
+                // The first status read also fills pdIn. The second read overwrites it before logging.
+                IQMstStatus mstStatus = iqComm.getMstStatus(pdIn);
+
+                // Set the iQMod to data exchange/operate ...
+                iqComm.setOperMode(IQMstMode.Auto);
+
+                // Get master status again.
+                mstStatus = iqComm.getMstStatus(pdIn);
+
+                // Output status if a logger provided ...
+                if (logger != null)
+                {
+                    logger.LogInformation($"Status: state={mstStatus.state}, " +
+                                $"pdOutValid={!mstStatus.isPDOutInvalid}, " +
+                                $"pdInValid={!mstStatus.isPDInInvalid}, " +
+                                $"event={mstStatus.isEvent}, " +
+                                $"ODactive={mstStatus.isODActive}, " +
+                                $"newPdOut={mstStatus.isNewPDOutSet}, " +
+                                $"pdIn={String.Join(':', pdIn)}");
+                }
+
+                // Index 16, subindex 0 is read through the full OD request/wait/response sequence.
+                List<byte> vendorName = iqComm.ReadOD(16, 0);
+                string vn = Encoding.UTF8.GetString(vendorName.ToArray(), 0, vendorName.Count);
+
+                // Output vendor name if a logger provided ...
+                if (logger != null)
+                {
+                    logger.LogInformation("Vendor Name: " + vn);
+                }
             }
-
-            // Index 16, subindex 0 is read through the full OD request/wait/response sequence.
-            List<byte> vendorName = iqComm.ReadOD(16, 0);
-            string vn = Encoding.UTF8.GetString(vendorName.ToArray(), 0, vendorName.Count);
-
-            // Output vendor name if a logger provided ...
-            if (logger != null)
+            catch
             {
-                logger.LogInformation("Vendor Name: " + vn);
+                (iqComm as IDisposable)?.Dispose();
+                throw;
             }
 
             return iqComm;
@@ -576,12 +584,20 @@ namespace galnoria.com.IQCommLib
             // ProtocolCommunicator.
             ProtocolCommunicator iqComm = (ProtocolCommunicator)ProtocolCommunicator.Connect(iqComport);
 
-            logger?.LogInformation("Check master FW version ...");
+            try
+            {
+                logger?.LogInformation("Check master FW version ...");
 
-            // Read the iqLink / iqInterface FW version ...
-            IQVersion fwVersion = new IQVersion(iqComm.ReadFirmwareVersion(), 4u);
+                // Read the iqLink / iqInterface FW version ...
+                IQVersion fwVersion = new IQVersion(iqComm.ReadFirmwareVersion(), 4u);
 
-            logger?.LogInformation(fwVersion.ToString());
+                logger?.LogInformation(fwVersion.ToString());
+            }
+            catch
+            {
+                iqComm.Dispose();
+                throw;
+            }
 
             return (IProtocolCommunicator)iqComm;
         }
