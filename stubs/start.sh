@@ -29,7 +29,7 @@ socat "pty,link=$run/master,raw,echo=0" \
   EXEC:"dotnet stubs/MasterStandIn/bin/Debug/net10.0/MasterStandIn.dll --protocol $protocol --key $master_key" &
 dotnet stubs/IoddFinderStandIn/bin/Debug/net10.0/IoddFinderStandIn.dll \
   --folder "$run/portal" --key "$finder_key" --urls http://127.0.0.1:$finder_port &
-XDG_DATA_HOME="$run/share" dotnet run --no-build --project 007_iqToolPro/src/iqToolPro -- \
+XDG_DATA_HOME="$run/share" dotnet run --no-build --project iqToolPro -- \
   --urls http://127.0.0.1:$app_port --Master:G06Key="$master_key" --Serial:ExtraPorts:0="$run/master" \
   --Iodd:FinderBaseUrl=http://127.0.0.1:$finder_port --Iodd:FinderKey="$finder_key" \
   --Iodd:CacheFolder="$run/cache" --Iodd:LibraryRoot="$run/library"
