@@ -1,73 +1,83 @@
 using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using galnoria.com.braroLia;
 
 namespace iqToolPro.Services;
 
-// Client of the IODDfinder relay: fetches the IODD file for a device. A missing file, a rejected
-// relay key, a refusal or an unreachable relay come back as an outcome; network failures and
-// timeouts are reported as Unreachable.
+/// <summary>
+/// The online IODD source, through a relay. A download is a single GET; the relay handles
+/// the portal login.
+/// </summary>
 public sealed class RelayIoddFinder : IIoddFinder
 {
-    private readonly HttpClient _http;
-    private readonly AppLogService _log;
+    private HttpClient _http; private AppLogService _log;
 
+    /// <summary>The relay's answer, verbatim, when the portal refused its key.</summary>
     public const string KeyRejectedText = "relay key rejected";
 
-    public RelayIoddFinder( HttpClient http, AppLogService log )
+    public RelayIoddFinder(HttpClient http, AppLogService log)
     {
         _http = http;
         _log = log;
     }
 
-    public async Task<IoddFinderResult> DownloadAsync( ushort vendorId, uint deviceId, string revision, CancellationToken ct = default )
+    public async Task<IoddFinderResult> DownloadAsync(ushort vendorId, uint deviceId,
+        string revision, CancellationToken ct = default)
     {
-        // The revision is escaped because it is free text; vendor and device ids are plain numbers
-        // and go in as they are.
-        string query = $"?vendorId={vendorId}&deviceId={deviceId}&ioLinkRev={Uri.EscapeDataString( revision )}";
-
+        // This is a relative query, so the HttpClient needs a base address. Only the revision is
+        // escaped because the ids format as plain digits: 310, 1234 and "1.1" give
+        // "?vendorId=310&deviceId=1234&ioLinkRev=1.1".
+        var path = $"?vendorId={vendorId}&deviceId={deviceId}&ioLinkRev={Uri.EscapeDataString(revision)}";
         try
         {
-            using HttpResponseMessage response = await _http.GetAsync( query, ct );
-            if ( response.StatusCode == HttpStatusCode.NotFound )
-                return new IoddFinderResult( IoddFinderOutcome.NotPublished, default(byte[] ) );
+            using var response = await _http.GetAsync(path, ct);
+            // A 404 means no file exists for this device, not that the relay failed.
+            if (response.StatusCode == HttpStatusCode.NotFound)
+                return new(IoddFinderOutcome.NotPublished);
 
-            //  On failure the body's first line is the reason passed on to the caller.
-            if ( !response.IsSuccessStatusCode )
+            if (!response.IsSuccessStatusCode)
             {
-                string detail = await response.Content.ReadAsStringAsync( ct );
-                // A 502 carrying exactly the key-rejected text means the relay's own key was
-                // refused; any other 502 falls through to Unreachable with its HTTP status.
-                if ( response.StatusCode == HttpStatusCode.BadGateway && detail.Trim() == RelayIoddFinder.KeyRejectedText )
+                // The body is read only on failure, to tell the refusal cases apart. The marker is
+                // compared after trimming, so a trailing newline still matches.
+                var text = await response.Content.ReadAsStringAsync(ct);
+                // 502 with the marker means the portal refused the relay's own key.
+                if (response.StatusCode == HttpStatusCode.BadGateway && text.Trim() == KeyRejectedText)
                 {
-                    _log.LogError( "IODDfinder rejected the relay's API key. The key set in the relay (Cloudflare secret IODDFINDER_KEY) is not valid for the portal." );
-                    return new IoddFinderResult( IoddFinderOutcome.KeyRejected, default(byte[] ) );
+                    _log.LogError("IODDfinder rejected the relay's API key. The key set in the "
+                        + "relay (Cloudflare secret IODDFINDER_KEY) is not valid for the portal.");
+                    return new(IoddFinderOutcome.KeyRejected);
                 }
-                else if ( response.StatusCode == HttpStatusCode.TooManyRequests )
-                    return new IoddFinderResult( IoddFinderOutcome.Refused, default(byte[] ), FirstLine( detail ) );
-                else
-                    return new IoddFinderResult( IoddFinderOutcome.Unreachable, default(byte[] ), $"relay: HTTP {(int) response.StatusCode} {FirstLine( detail )}".TrimEnd() );
+                // 429: the relay refused the request for now.
+                if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                    return new(IoddFinderOutcome.Refused, Message: FirstLine(text));
+                return new(IoddFinderOutcome.Unreachable,
+                    Message: $"relay: HTTP {(int)response.StatusCode} {FirstLine(text)}".TrimEnd());
             }
 
-            byte[] file = await response.Content.ReadAsByteArrayAsync( ct );
-            // An empty success body is treated like a 404, so Downloaded always carries a
-            // non-empty file.
-            return file.Length == 0 ? new IoddFinderResult( IoddFinderOutcome.NotPublished, default(byte[] ) ) : new IoddFinderResult( IoddFinderOutcome.Downloaded, file );
+            var bytes = await response.Content.ReadAsByteArrayAsync(ct);
+            // An empty success body counts as not published, so a zero-length file is never
+            // returned as Downloaded.
+            return bytes.Length == 0
+                ? new(IoddFinderOutcome.NotPublished)
+                : new(IoddFinderOutcome.Downloaded, bytes);
         }
-        catch ( OperationCanceledException ) when ( !ct.IsCancellationRequested )
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new IoddFinderResult( IoddFinderOutcome.Unreachable, default(byte[] ), "relay timed out" );
+            // The caller did not cancel, so this cancellation came from the HttpClient timeout. A
+            // cancellation the caller asked for is not caught and propagates.
+            return new(IoddFinderOutcome.Unreachable, Message: "relay timed out");
         }
-        catch ( HttpRequestException e )
+        catch (HttpRequestException e)
         {
-            return new IoddFinderResult( IoddFinderOutcome.Unreachable, default(byte[] ), $"relay: {e.Message}" );
+            return new(IoddFinderOutcome.Unreachable, Message: "relay: " + e.Message);
         }
     }
 
-    //  The first line of an error body, bounded to 200 characters.
-    private static string FirstLine( string text )
+    private static string FirstLine(string text)
     {
-        string line = text.Split( '\n' )[ 0 ].Trim();
-        // Cuts at 200 characters and appends an ellipsis, so a longer line comes back as 201
-        // characters.
-        return line.Length > 200 ? line[ ..200 ] + "…" : line;
+        var line = text.Split('\n')[0].Trim();
+        // A 500-character first line becomes its first 200 characters followed by "…".
+        return line.Length > 200 ? line[..200] + "…" : line;
     }
 }

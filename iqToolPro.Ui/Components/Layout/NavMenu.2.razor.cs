@@ -1,8 +1,0 @@
-using Microsoft.AspNetCore.Components;
-
-namespace iqToolPro.Components.Layout;
-
-public partial class NavMenu
-{
-
-}
