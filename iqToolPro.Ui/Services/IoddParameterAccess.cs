@@ -162,7 +162,7 @@ public sealed class IoddParameterAccess(IAsyncSmiClient smi, ResolvedDevice devi
     /// A condition that cannot be read is not false.
     /// </summary>
     public Task<bool?> EvaluateAsync(IoddCondition condition, CancellationToken ct = default)
-        => DecideAsync(condition, new Dictionary<(string, byte), IoddValue?>(), ct);
+        => DecideAsync(condition, new Dictionary<string, IoddValue?>(), ct);
 
     /// <summary>
     /// Evaluates a batch of conditions, reading each variable once.
@@ -170,7 +170,7 @@ public sealed class IoddParameterAccess(IAsyncSmiClient smi, ResolvedDevice devi
     public async Task<IReadOnlyDictionary<IoddCondition, bool?>> EvaluateAllAsync(
         IEnumerable<IoddCondition> conditions, CancellationToken ct = default)
     {
-        var reads   = new Dictionary<(string, byte), IoddValue?>();
+        var reads   = new Dictionary<string, IoddValue?>();
         var results = new Dictionary<IoddCondition, bool?>();
         foreach (var condition in conditions)
             results[condition] = results.ContainsKey(condition) ? results[condition] : await DecideAsync(condition, reads, ct);
@@ -178,7 +178,7 @@ public sealed class IoddParameterAccess(IAsyncSmiClient smi, ResolvedDevice devi
     }
 
     private async Task<bool?> DecideAsync(
-        IoddCondition condition, Dictionary<(string, byte), IoddValue?> reads, CancellationToken ct)
+        IoddCondition condition, Dictionary<string, IoddValue?> reads, CancellationToken ct)
     {
         if (_device.Variable(condition.VariableId) is not { } variable)
             return null;
@@ -186,12 +186,11 @@ public sealed class IoddParameterAccess(IAsyncSmiClient smi, ResolvedDevice devi
         IoddValue? value;
         // Every condition on a variable shares one cache entry, and all read subindex 0, the whole
         // variable, so a field is looked out of the decoded record below.
-        var key = (condition.VariableId, (byte)0);
-        if (!reads.TryGetValue(key, out value))
+        if (!reads.TryGetValue(condition.VariableId, out value))
         {
             try { value = IoddValueCodec.Decode(await ReadRawAsync(variable.Index, 0, ct), variable.Datatype); }
             catch (Exception) { value = null; }
-            reads[key] = value;
+            reads[condition.VariableId] = value;
         }
         if (value is null)
             return null;

@@ -456,10 +456,6 @@ public sealed class IoddService : IDisposable
 
         try
         {
-            // A manual load may have started since the first check; it then owns the port's IODD.
-            if (AutoBindPaused(port))
-                return null;
-
             // The old device's IODD is dropped before a possibly slow download, so a swapped
             // device is never shown with its predecessor's parameters.
             Clear(port);

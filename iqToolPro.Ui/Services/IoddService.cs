@@ -552,11 +552,6 @@ namespace iqToolPro.Services
 
             try
             {
-                if (AutoBindPaused(port))
-                {
-                    return null;
-                }
-
                 // The previous device's IODD goes before the lookup, so it is never shown against
                 // the new device.
                 Clear(port);

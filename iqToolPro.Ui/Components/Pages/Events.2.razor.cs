@@ -175,10 +175,8 @@ public class Events : ComponentBase, IDisposable
     // Master identification may not be known.
     private int MaxPorts => Connection.MasterIdent?.MaxNumberOfPorts ?? 1;
 
-    // Resolves a diagnostic code to its IODD <Event> (name + description), for the port being
-    // inspected.
-    private MarkupString EventText(ushort code) => EventText(code, _portNumber);
-
+    // Resolves a diagnostic code to its IODD <Event> (name + description), for the port it was
+    // captured on.
     private MarkupString EventText(ushort code, byte port)
     {
         // Descriptions are looked up for the given port, so each row resolves against the IODD
