@@ -16,4 +16,30 @@ public sealed class VisualizationPageTests(G06StandIn standIn) : IClassFixture<G
 
         screen.Page.WaitForAssertion(() => Assert.Matches(@"\b[1-9]\d* signal\(s\) available", screen.Page.Markup), TimeSpan.FromSeconds(10));
     }
+
+    [Fact]
+    public async Task AfterAReconnect_ATileAddedSamplesTheNewLink()
+    {
+        await using var screen = await Screen<Visualization>.OpenAsync(standIn);
+        Assert.NotNull(screen.Iodd.MatchFromIdentity(1, 888, 66051));
+        await AddDistanceTileAsync(screen);
+        screen.Connection.Disconnect();
+        await screen.Connection.ConnectAsync(standIn.LinkPath);
+
+        await AddDistanceTileAsync(screen);
+    }
+
+    // Adds a Text tile for the distance and waits until it, the page's only tile, shows a sampled number.
+    private static async Task AddDistanceTileAsync(Screen<Visualization> screen)
+    {
+        screen.Page.WaitForAssertion(() => Assert.Matches(@"\b[1-9]\d* signal\(s\) available", screen.Page.Markup), TimeSpan.FromSeconds(10));
+        await screen.ChangeAsync("select", 0, "Text");
+        await screen.Page.InvokeAsync(() => screen.Field("input[placeholder]").Input("PD In · Distance"));
+        await screen.ClickAsync("Add");
+        screen.Page.WaitForAssertion(() =>
+        {
+            Assert.Matches(@"^-?\d", Assert.Single(screen.Page.FindAll("span.fs-5")).TextContent);
+            Assert.Empty(screen.Page.FindAll(".text-danger"));
+        }, TimeSpan.FromSeconds(10));
+    }
 }

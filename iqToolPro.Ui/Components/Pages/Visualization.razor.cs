@@ -40,6 +40,7 @@ public partial class Visualization : ComponentBase, IDisposable
     private ElementReference _parameterInput;
     private ResolvedDevice? _boundDevice;
     private byte _boundPort;
+    private IAsyncSmiClient? _boundSmi;
     private int _tileCounter;
     private bool _listOpen;
     private string? _addError;
@@ -103,10 +104,9 @@ public partial class Visualization : ComponentBase, IDisposable
     private void Rebuild()
     {
         var device = Loaded?.Device;
-        // Same device object on the same port means nothing to rebuild, so external events that
-        // leave the bound IODD unchanged keep the tiles, edits and running sampler.
-        if (device == _boundDevice && _portNumber == _boundPort
-            && (device is null || _sampler is not null || Connection.Smi is null))
+        // Same device object on the same port and link means nothing to rebuild, so external events
+        // that leave the bound IODD unchanged keep the tiles, edits and running sampler.
+        if (device == _boundDevice && _portNumber == _boundPort && Connection.Smi == _boundSmi)
         {
             return;
         }
@@ -117,12 +117,13 @@ public partial class Visualization : ComponentBase, IDisposable
         _sampler = null;
         _boundDevice = device;
         _boundPort = _portNumber;
+        _boundSmi = Connection.Smi;
         _tiles.Clear();
         _edits.Clear();
         _addError = null;
 
         // Without a master link there is nothing to poll, so the catalogue stays empty even when
-        // an IODD is bound; a later reconnect retries because no sampler exists yet.
+        // an IODD is bound; a later reconnect retries because the link is new.
         if (device is null || Connection.Smi is not { } smi)
         {
             _catalog = Array.Empty<SignalDescriptor>();
