@@ -282,7 +282,7 @@ public partial class ProcessData : ComponentBase, IDisposable
         if (Connection.Smi is not { } smi || _polling || _busy) return;
         _polling = true;
         // The port is captured before the await. A port change mid-poll discards this poll's
-        // results, so the next poll for the new port reseeds the cleared state.
+        // results and errors, so the next poll for the new port reseeds the cleared state.
         byte port = _portNumber;
 
         _ = Task.Run(async () =>
@@ -343,7 +343,7 @@ public partial class ProcessData : ComponentBase, IDisposable
             }
             catch (Exception ex)
             {
-                await InvokeAsync(() => { _statusError = "Poll error: " + ex.Message; _polling = false; StateHasChanged(); });
+                await InvokeAsync(() => { if (port == _portNumber) _statusError = "Poll error: " + ex.Message; _polling = false; StateHasChanged(); });
                 Log.LogException($"Port {port} process data poll failed", ex);
             }
         });
