@@ -14,7 +14,7 @@ public sealed class VisualizationPageTests(G06StandIn standIn) : IClassFixture<G
         Assert.NotNull(screen.Iodd.MatchFromIdentity(1, 888, 66051));
         await screen.Connection.ConnectAsync(standIn.LinkPath);
 
-        screen.Page.WaitForAssertion(() => Assert.Matches(@"\b[1-9]\d* signal\(s\) available", screen.Page.Markup), TimeSpan.FromSeconds(10));
+        OffersSignals(screen);
     }
 
     [Fact]
@@ -29,10 +29,13 @@ public sealed class VisualizationPageTests(G06StandIn standIn) : IClassFixture<G
         await AddDistanceTileAsync(screen);
     }
 
+    private static void OffersSignals(Screen<Visualization> screen) =>
+        screen.Page.WaitForAssertion(() => Assert.Matches(@"\b[1-9]\d* signal\(s\) available", screen.Page.Markup), TimeSpan.FromSeconds(10));
+
     // Adds a Text tile for the distance and waits until it, the page's only tile, shows a sampled number.
     private static async Task AddDistanceTileAsync(Screen<Visualization> screen)
     {
-        screen.Page.WaitForAssertion(() => Assert.Matches(@"\b[1-9]\d* signal\(s\) available", screen.Page.Markup), TimeSpan.FromSeconds(10));
+        OffersSignals(screen);
         await screen.ChangeAsync("select", 0, "Text");
         await screen.Page.InvokeAsync(() => screen.Field("input[placeholder]").Input("PD In · Distance"));
         await screen.ClickAsync("Add");
