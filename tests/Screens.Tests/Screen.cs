@@ -22,6 +22,7 @@ public sealed class Screen<TPage> : IAsyncDisposable where TPage : IComponent
         _context.Services.AddSingleton<IMasterConnection>(connection);
         _context.Services.AddSingleton(new AppLogService());
         _context.Services.AddSingleton(iodd);
+        _context.Services.AddSingleton(new DashboardSession());
         Page = _context.Render<TPage>();
     }
 

@@ -1144,7 +1144,13 @@ public class Dashboard : ComponentBase, IDisposable
                 var present = panel.Items.Any(item => SameRef(item, entry));
                 builder.OpenElement(18, "button");
                 builder.AddAttribute(19, "class", "btn btn-sm btn-link text-start d-block w-100 py-0 text-decoration-none " + (present ? "text-muted" : ""));
-                builder.AddAttribute(20, "onclick", EventCallback.Factory.Create(this, () => panel.Items.Add(entry.NewItem())));
+                builder.AddAttribute(20, "onclick", EventCallback.Factory.Create(this, () =>
+                {
+                    // Set as the sample layout sets it: an editor wherever the parameter may have one.
+                    var item = entry.NewItem();
+                    item.Editable = Catalog!.Resolve(item) is ParameterLine { NotEditable: null };
+                    panel.Items.Add(item);
+                }));
                 builder.AddAttribute(21, "title", entry.Detail);
                 builder.AddContent(22, present ? "✓ " : "+ ");
                 builder.AddContent(23, entry.Name);
